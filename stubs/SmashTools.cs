@@ -10,8 +10,6 @@ namespace SmashTools
     public struct Rot8 { }
     public enum RotationDirection { None, Clockwise, Counterclockwise }
     public abstract class BaseTargeter { }
-    public struct TransformData { }
-    public struct PreRenderResults { }
     public interface IMaterialCacheTarget { }
 }
 
@@ -23,5 +21,6 @@ namespace SmashTools.Targeting
 
 namespace SmashTools.Rendering
 {
-    public static class RenderHelper { }
+    public struct TransformData { }
+    public struct Transform { }
 }

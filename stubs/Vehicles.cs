@@ -47,4 +47,5 @@ namespace Vehicles.World
 namespace Vehicles.Rendering
 {
     public struct TurretDrawData { }
+    public struct PreRenderResults { }
 }

@@ -2,8 +2,11 @@
 // Only the types and members the mod calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using RimWorld;
 using UnityEngine;
+using Verse.AI;
 
 namespace Verse
 {
@@ -11,32 +14,253 @@ namespace Verse
     public class StaticConstructorOnStartup : Attribute { }
 
     public interface IExposable { void ExposeData(); }
+    public interface ILoadReferenceable { string GetUniqueLoadID(); }
 
     public enum DestroyMode { Vanish, WillReplace, KillFinalize, Deconstruct, FailConstruction, Cancel, Refund, QuestLogic }
     public enum DrawPhase { EnsureInitialized, ParallelPreDraw, Draw }
+    public enum LookMode { Undefined, Value, Deep, Reference, Def, LocalTargetInfo, TargetInfo, GlobalTargetInfo, BodyPart }
+    public enum LoadSaveMode { Inactive, Saving, LoadingVars, ResolvingCrossRefs, PostLoadInit }
+    public enum AltitudeLayer { Terrain, Floor, FloorEmplacement, Shadows, Building, BuildingOnTop, Item, Pawn, PawnState, Projectile, Skyfaller, MetaOverlays, LightingOverlay, Weather, FogOfWar, Silhouettes }
+    public enum RoofDef_Kind { None }
 
-    public class Def { public string defName; public string label; public List<DefModExtension> modExtensions; }
+    public class Def
+    {
+        public string defName;
+        public string label;
+        public string description;
+        public List<DefModExtension> modExtensions;
+        public T GetModExtension<T>() where T : DefModExtension => modExtensions?.OfType<T>().FirstOrDefault();
+        public bool HasModExtension<T>() where T : DefModExtension => GetModExtension<T>() != null;
+        public string LabelCap => label;
+        public override string ToString() => defName;
+    }
+
     public class DefModExtension { }
-    public class BuildableDef : Def { }
-    public class ThingDef : BuildableDef { }
-    public class JobDef : Def { }
+    public class BuildableDef : Def { public GraphicData graphicData; public Graphic graphic; }
+    public class CompProperties { public Type compClass; }
+
+    public class ThingDef : BuildableDef
+    {
+        public Type thingClass;
+        public IntVec2 size = new IntVec2(1, 1);
+        public List<CompProperties> comps = new List<CompProperties>();
+        public bool rotatable = true;
+        public IntVec2 Size => size;
+        public T GetCompProperties<T>() where T : CompProperties => comps?.OfType<T>().FirstOrDefault();
+    }
+
+    public class JobDef : Def { public Type driverClass; public string reportString; public bool casualInterruptible = true; }
     public class SoundDef : Def { }
     public class FleckDef : Def { }
-    public class EffecterDef : Def { }
+    public class EffecterDef : Def { public Effecter Spawn() => new Effecter(this); }
+    public class DamageDef : Def { }
+    public class RoofDef : Def { public bool isThickRoof; }
 
-    public struct IntVec3 { public int x, y, z; public IntVec3(int x, int y, int z) { this.x = x; this.y = y; this.z = z; } }
-    public struct IntVec2 { public int x, z; public IntVec2(int x, int z) { this.x = x; this.z = z; } }
-    public struct Rot4 { }
-    public struct CellRect { }
-    public struct LocalTargetInfo { }
-    public struct TaggedString { }
+    public class GraphicData
+    {
+        public string texPath;
+        public Vector2 drawSize = Vector2.one;
+        public Vector3 drawOffset;
+        public Type graphicClass;
+        public Color color = Color.white;
+    }
+
+    public class Graphic
+    {
+        public GraphicData data;
+        public Vector2 drawSize = Vector2.one;
+        public string path;
+        public Color color = Color.white;
+        public virtual Material MatSingle => new Material((Shader)null);
+        public virtual Material MatAt(Rot4 rot, Thing thing = null) => MatSingle;
+        public virtual Mesh MeshAt(Rot4 rot) => MeshPool.GridPlane(drawSize);
+    }
+
+
+    public struct IntVec3 : IEquatable<IntVec3>
+    {
+        public int x, y, z;
+        public IntVec3(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
+        public static IntVec3 Zero => new IntVec3(0, 0, 0);
+        public static IntVec3 Invalid => new IntVec3(-1000, -1000, -1000);
+        public static IntVec3 North => new IntVec3(0, 0, 1);
+        public static IntVec3 South => new IntVec3(0, 0, -1);
+        public static IntVec3 East => new IntVec3(1, 0, 0);
+        public static IntVec3 West => new IntVec3(-1, 0, 0);
+        public bool IsValid => y >= 0;
+        public Vector3 ToVector3() => new Vector3(x, y, z);
+        public Vector3 ToVector3Shifted() => new Vector3(x + 0.5f, y, z + 0.5f);
+        public Vector3 ToVector3ShiftedWithAltitude(float altitude) => new Vector3(x + 0.5f, altitude, z + 0.5f);
+        public Vector3 ToVector3ShiftedWithAltitude(AltitudeLayer layer) => ToVector3ShiftedWithAltitude(layer.AltitudeFor());
+        public float LengthHorizontal => Mathf.Sqrt(x * x + z * z);
+        public int LengthHorizontalSquared => x * x + z * z;
+        public float DistanceTo(IntVec3 o) => (this - o).LengthHorizontal;
+        public int DistanceToSquared(IntVec3 o) => (this - o).LengthHorizontalSquared;
+        public bool InBounds(Map map) => map != null && x >= 0 && z >= 0 && x < map.Size.x && z < map.Size.z;
+        public static IntVec3 FromVector3(Vector3 v) => new IntVec3((int)Math.Floor(v.x), 0, (int)Math.Floor(v.z));
+        public static IntVec3 operator +(IntVec3 a, IntVec3 b) => new IntVec3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static IntVec3 operator -(IntVec3 a, IntVec3 b) => new IntVec3(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static IntVec3 operator *(IntVec3 a, int i) => new IntVec3(a.x * i, a.y * i, a.z * i);
+        public static bool operator ==(IntVec3 a, IntVec3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
+        public static bool operator !=(IntVec3 a, IntVec3 b) => !(a == b);
+        public bool Equals(IntVec3 o) => this == o;
+        public override bool Equals(object o) => o is IntVec3 v && v == this;
+        public override int GetHashCode() => HashCode.Combine(x, y, z);
+        public override string ToString() => $"({x}, {y}, {z})";
+    }
+
+    public struct IntVec2
+    {
+        public int x, z;
+        public IntVec2(int x, int z) { this.x = x; this.z = z; }
+        public static IntVec2 Zero => new IntVec2(0, 0);
+        public static IntVec2 One => new IntVec2(1, 1);
+        public static bool operator ==(IntVec2 a, IntVec2 b) => a.x == b.x && a.z == b.z;
+        public static bool operator !=(IntVec2 a, IntVec2 b) => !(a == b);
+        public override bool Equals(object o) => o is IntVec2 v && v == this;
+        public override int GetHashCode() => HashCode.Combine(x, z);
+        public override string ToString() => $"({x}, {z})";
+    }
+
+    public struct Rot4 : IEquatable<Rot4>
+    {
+        private byte rotInt;
+        public Rot4(int rotInt) { this.rotInt = (byte)(((rotInt % 4) + 4) % 4); }
+        public static Rot4 North => new Rot4(0);
+        public static Rot4 East => new Rot4(1);
+        public static Rot4 South => new Rot4(2);
+        public static Rot4 West => new Rot4(3);
+        public static Rot4 Invalid => new Rot4 { rotInt = 200 };
+        public int AsInt { get => rotInt; set => rotInt = (byte)(((value % 4) + 4) % 4); }
+        public bool IsValid => rotInt < 100;
+        public float AsAngle => rotInt * 90f;
+        public bool IsHorizontal => rotInt == 1 || rotInt == 3;
+        public Rot4 Opposite => new Rot4(rotInt + 2);
+        public IntVec3 FacingCell => rotInt switch { 0 => IntVec3.North, 1 => IntVec3.East, 2 => IntVec3.South, _ => IntVec3.West };
+        public Quaternion AsQuat => Quaternion.Euler(0f, AsAngle, 0f);
+        public static Rot4 FromAngleFlat(float angle)
+        {
+            angle = Mathf.Repeat(angle, 360f);
+            if (angle < 45f || angle >= 315f) return North;
+            if (angle < 135f) return East;
+            if (angle < 225f) return South;
+            return West;
+        }
+        public static bool operator ==(Rot4 a, Rot4 b) => a.rotInt == b.rotInt;
+        public static bool operator !=(Rot4 a, Rot4 b) => a.rotInt != b.rotInt;
+        public bool Equals(Rot4 o) => this == o;
+        public override bool Equals(object o) => o is Rot4 r && r == this;
+        public override int GetHashCode() => rotInt;
+        public override string ToString() => rotInt switch { 0 => "North", 1 => "East", 2 => "South", 3 => "West", _ => "Invalid" };
+    }
+
+    public struct CellRect
+    {
+        public int minX, maxX, minZ, maxZ;
+        public CellRect(int minX, int minZ, int width, int height) { this.minX = minX; this.minZ = minZ; maxX = minX + width - 1; maxZ = minZ + height - 1; }
+        public int Width => maxX - minX + 1;
+        public int Height => maxZ - minZ + 1;
+        public int Area => Width * Height;
+        public IntVec3 CenterCell => new IntVec3(minX + Width / 2, 0, minZ + Height / 2);
+        public bool Contains(IntVec3 c) => c.x >= minX && c.x <= maxX && c.z >= minZ && c.z <= maxZ;
+        public CellRect ExpandedBy(int d) => new CellRect(minX - d, minZ - d, Width + 2 * d, Height + 2 * d);
+        public bool InBounds(Map map) => new IntVec3(minX, 0, minZ).InBounds(map) && new IntVec3(maxX, 0, maxZ).InBounds(map);
+        public CellRect ClipInsideMap(Map map)
+        {
+            CellRect r = this;
+            r.minX = Math.Max(r.minX, 0); r.minZ = Math.Max(r.minZ, 0);
+            r.maxX = Math.Min(r.maxX, map.Size.x - 1); r.maxZ = Math.Min(r.maxZ, map.Size.z - 1);
+            return r;
+        }
+        public static CellRect CenteredOn(IntVec3 center, int radius) => new CellRect(center.x - radius, center.z - radius, radius * 2 + 1, radius * 2 + 1);
+        public IEnumerable<IntVec3> Cells
+        {
+            get
+            {
+                for (int z = minZ; z <= maxZ; z++)
+                    for (int x = minX; x <= maxX; x++)
+                        yield return new IntVec3(x, 0, z);
+            }
+        }
+    }
+
+    public struct LocalTargetInfo
+    {
+        private Thing thingInt;
+        private IntVec3 cellInt;
+        public LocalTargetInfo(Thing thing) { thingInt = thing; cellInt = IntVec3.Invalid; }
+        public LocalTargetInfo(IntVec3 cell) { thingInt = null; cellInt = cell; }
+        public static LocalTargetInfo Invalid => new LocalTargetInfo(IntVec3.Invalid);
+        public Thing Thing => thingInt;
+        public Pawn Pawn => thingInt as Pawn;
+        public bool HasThing => thingInt != null;
+        public bool IsValid => thingInt != null || cellInt.IsValid;
+        public IntVec3 Cell => thingInt != null ? thingInt.Position : cellInt;
+        public Vector3 CenterVector3 => thingInt != null ? thingInt.DrawPos : cellInt.ToVector3Shifted();
+        public static implicit operator LocalTargetInfo(Thing t) => new LocalTargetInfo(t);
+        public static implicit operator LocalTargetInfo(IntVec3 c) => new LocalTargetInfo(c);
+        public static bool operator ==(LocalTargetInfo a, LocalTargetInfo b) => a.thingInt == b.thingInt && (a.thingInt != null || a.cellInt == b.cellInt);
+        public static bool operator !=(LocalTargetInfo a, LocalTargetInfo b) => !(a == b);
+        public override bool Equals(object o) => o is LocalTargetInfo t && t == this;
+        public override int GetHashCode() => thingInt?.GetHashCode() ?? cellInt.GetHashCode();
+        public override string ToString() => thingInt != null ? thingInt.ToString() : cellInt.ToString();
+    }
+
+    public struct TaggedString
+    {
+        private string rawText;
+        public TaggedString(string text) { rawText = text; }
+        public string RawText => rawText;
+        public string Resolve() => rawText ?? string.Empty;
+        public bool NullOrEmpty() => string.IsNullOrEmpty(rawText);
+        public TaggedString CapitalizeFirst() => new TaggedString(string.IsNullOrEmpty(rawText) ? rawText : char.ToUpper(rawText[0]) + rawText.Substring(1));
+        public static implicit operator string(TaggedString t) => t.Resolve();
+        public static implicit operator TaggedString(string s) => new TaggedString(s);
+        public static TaggedString operator +(TaggedString a, string b) => new TaggedString(a.rawText + b);
+        public static TaggedString operator +(TaggedString a, TaggedString b) => new TaggedString(a.rawText + b.rawText);
+        public override string ToString() => Resolve();
+    }
+
+    public struct NamedArgument
+    {
+        public object arg;
+        public string label;
+        public NamedArgument(object arg, string label) { this.arg = arg; this.label = label; }
+        public static implicit operator NamedArgument(string s) => new NamedArgument(s, null);
+        public static implicit operator NamedArgument(TaggedString s) => new NamedArgument(s.Resolve(), null);
+        public static implicit operator NamedArgument(int i) => new NamedArgument(i, null);
+        public static implicit operator NamedArgument(float f) => new NamedArgument(f, null);
+        public static implicit operator NamedArgument(IntVec3 c) => new NamedArgument(c, null);
+        public static implicit operator NamedArgument(Thing t) => new NamedArgument(t, null);
+        public override string ToString() => arg is Thing t ? t.LabelShort : arg?.ToString() ?? "";
+    }
+
     public struct DamageInfo { }
-    public class AcceptanceReport { }
 
-    public class Thing : IExposable { public ThingDef def; public virtual void ExposeData() { } }
+    public class Thing : IExposable
+    {
+        public ThingDef def;
+        public IntVec3 Position;
+        public Rot4 Rotation;
+        public virtual Vector3 DrawPos => Position.ToVector3Shifted();
+        public virtual string LabelShort => def?.label;
+        public virtual void ExposeData() { }
+    }
     public class ThingWithComps : Thing { }
     public class Pawn : ThingWithComps { }
-    public class Map { }
+    public class Map { public IntVec3 Size; }
+
+    public static class MeshPool
+    {
+        public static readonly Mesh plane10 = new Mesh();
+        public static Mesh GridPlane(Vector2 size) => new Mesh();
+    }
+
+    public static class Altitudes
+    {
+        public static float AltitudeFor(AltitudeLayer layer) => (int)layer * 0.3857143f;
+        public static float AltitudeFor(this AltitudeLayer layer, float offset = 0f) => AltitudeFor(layer) + offset;
+    }
     public class Game { }
     public class MapComponent { public Map map; public MapComponent(Map map) { this.map = map; } }
     public class GameComponent { }
@@ -44,11 +268,27 @@ namespace Verse
     public class Command : Gizmo { }
     public class Command_Action : Command { }
     public class FloatMenuOption { }
-    public class Effecter { }
+    public class Effecter { public EffecterDef def; public Effecter(EffecterDef def) { this.def = def; } }
     public class DamageWorker { }
     public class Verb { }
     public class DynamicDrawManager { }
     public static class GenGrid { }
+
+    public class AcceptanceReport
+    {
+        private readonly string reason;
+        private readonly bool accepted;
+        public AcceptanceReport(string reason) { this.reason = reason; accepted = false; }
+        private AcceptanceReport(bool accepted) { this.accepted = accepted; reason = null; }
+        public bool Accepted => accepted;
+        public string Reason => reason;
+        public static AcceptanceReport WasAccepted => new AcceptanceReport(true);
+        public static AcceptanceReport WasRejected => new AcceptanceReport(false);
+        public static implicit operator AcceptanceReport(bool b) => new AcceptanceReport(b);
+        public static implicit operator AcceptanceReport(string s) => new AcceptanceReport(s);
+        public static implicit operator AcceptanceReport(TaggedString s) => new AcceptanceReport(s.Resolve());
+        public static implicit operator bool(AcceptanceReport r) => r.accepted;
+    }
 }
 
 namespace Verse.AI
