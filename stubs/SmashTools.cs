@@ -3,13 +3,23 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Vehicles;
 using Verse;
 
 namespace SmashTools
 {
     public struct Rot8 { }
     public enum RotationDirection { None, Clockwise, Counterclockwise }
-    public abstract class BaseTargeter { }
+    public abstract class BaseTargeter
+    {
+        protected VehiclePawn vehicle;
+        public virtual bool IsTargeting => vehicle != null;
+        public virtual void PostInit() { }
+        public virtual void ProcessInputEvents() { }
+        public virtual void StopTargeting() { vehicle = null; }
+        public virtual void TargeterOnGUI() { }
+        public virtual void TargeterUpdate() { }
+    }
     public interface IMaterialCacheTarget { }
 }
 

@@ -235,20 +235,102 @@ namespace Verse
         public override string ToString() => arg is Thing t ? t.LabelShort : arg?.ToString() ?? "";
     }
 
-    public struct DamageInfo { }
 
-    public class Thing : IExposable
+    public struct DamageInfo
+    {
+        public DamageDef Def;
+        public float Amount;
+        public DamageInfo(DamageDef def, float amount) { Def = def; Amount = amount; }
+    }
+
+    public class Thing : IExposable, ILoadReferenceable
     {
         public ThingDef def;
+        public int thingIDNumber;
         public IntVec3 Position;
         public Rot4 Rotation;
+        public ThingOwner holdingOwner;
+        private Map mapInt;
+        private bool destroyed;
+        public Map Map => mapInt;
+        public bool Spawned => mapInt != null;
+        public bool Destroyed => destroyed;
         public virtual Vector3 DrawPos => Position.ToVector3Shifted();
         public virtual string LabelShort => def?.label;
+        public string Label => LabelShort;
+        public virtual void SpawnSetup(Map map, bool respawningAfterLoad) { mapInt = map; }
+        public virtual void DeSpawn(DestroyMode mode = DestroyMode.Vanish) { mapInt = null; }
+        public virtual void Destroy(DestroyMode mode = DestroyMode.Vanish)
+        {
+            if (Spawned) DeSpawn(mode);
+            destroyed = true;
+        }
+        protected virtual void Tick() { }
+        public void DoTick() => Tick();
         public virtual void ExposeData() { }
+        public virtual IEnumerable<Gizmo> GetGizmos() { yield break; }
+        public virtual string GetInspectString() => string.Empty;
+        public virtual IEnumerable<FloatMenuOption> GetFloatMenuOptions(Pawn selPawn) { yield break; }
+        public virtual void PreApplyDamage(ref DamageInfo dinfo, out bool absorbed) { absorbed = false; }
+        public virtual void DynamicDrawPhaseAt(DrawPhase phase, Vector3 drawLoc, bool flip = false) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual bool BlocksPawn(Pawn p) => false;
+        public string GetUniqueLoadID() => "Thing_" + thingIDNumber;
+        public override string ToString() => LabelShort ?? GetType().Name;
     }
+
+    public class ThingOwner { }
     public class ThingWithComps : Thing { }
     public class Pawn : ThingWithComps { }
     public class Map { public IntVec3 Size; }
+    public class Game { }
+    public class MapComponent
+    {
+        public Map map;
+        public MapComponent(Map map) { this.map = map; }
+        public virtual void MapComponentOnGUI() { }
+        public virtual void MapComponentTick() { }
+    }
+    public class GameComponent
+    {
+        public virtual void GameComponentTick() { }
+        public virtual void LoadedGame() { }
+        public virtual void StartedNewGame() { }
+    }
+    public class Gizmo { }
+    public class Command : Gizmo
+    {
+        public virtual void ProcessInput(Event ev) { }
+        public virtual void GizmoUpdateOnMouseover() { }
+    }
+    public class Command_Action : Command
+    {
+        public Action action;
+        public override void ProcessInput(Event ev) { base.ProcessInput(ev); action?.Invoke(); }
+    }
+    public class FloatMenuOption { }
+    public class Effecter { public EffecterDef def; public Effecter(EffecterDef def) { this.def = def; } }
+    public class DamageWorker
+    {
+        public class DamageResult { public float totalDamageDealt; }
+    }
+    public class Verb
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual bool CanHitTargetFrom(IntVec3 root, LocalTargetInfo targ) => true;
+    }
+    public class DynamicDrawManager
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DrawDynamicThings() { }
+    }
+    public static class GenGrid
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool Standable(this IntVec3 c, Map map) => c.InBounds(map);
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool Walkable(this IntVec3 c, Map map) => c.InBounds(map);
+    }
 
     public static class MeshPool
     {
@@ -261,18 +343,6 @@ namespace Verse
         public static float AltitudeFor(AltitudeLayer layer) => (int)layer * 0.3857143f;
         public static float AltitudeFor(this AltitudeLayer layer, float offset = 0f) => AltitudeFor(layer) + offset;
     }
-    public class Game { }
-    public class MapComponent { public Map map; public MapComponent(Map map) { this.map = map; } }
-    public class GameComponent { }
-    public class Gizmo { }
-    public class Command : Gizmo { }
-    public class Command_Action : Command { }
-    public class FloatMenuOption { }
-    public class Effecter { public EffecterDef def; public Effecter(EffecterDef def) { this.def = def; } }
-    public class DamageWorker { }
-    public class Verb { }
-    public class DynamicDrawManager { }
-    public static class GenGrid { }
 
     public class AcceptanceReport
     {
@@ -294,7 +364,13 @@ namespace Verse
 namespace Verse.AI
 {
     public class Job { }
-    public class JobDriver { }
+    public abstract class JobDriver
+    {
+        public Pawn pawn;
+        public Job job;
+        public abstract bool TryMakePreToilReservations(bool errorOnFailed);
+        protected abstract IEnumerable<Toil> MakeNewToils();
+    }
     public class Toil { }
     public interface IAttackTargetSearcher { }
 }
