@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using RimWorld;
+using RimWorld.Planet;
 using UnityEngine;
 using Verse.AI;
 
@@ -279,10 +280,114 @@ namespace Verse
         public override string ToString() => LabelShort ?? GetType().Name;
     }
 
-    public class ThingOwner { }
+    public class ThingOwner : List<Thing> { }
     public class ThingWithComps : Thing { }
-    public class Pawn : ThingWithComps { }
-    public class Map { public IntVec3 Size; }
+
+    public class RaceProperties { public bool Animal; public bool Humanlike = true; }
+    public class Pawn_MindState { public Thing enemyTarget; }
+
+    public class Pawn_JobTracker
+    {
+        public Pawn pawn;
+        public Job curJob;
+        public Pawn_JobTracker(Pawn pawn) { this.pawn = pawn; }
+        public bool TryTakeOrderedJob(Job job, JobTag tag = JobTag.Misc, bool requestQueueing = false)
+        {
+            StartJob(job, JobCondition.InterruptForced);
+            return true;
+        }
+        public void StartJob(Job newJob, JobCondition lastJobEndCondition = JobCondition.None, object jobGiver = null, bool resumeCurJobAfterwards = false, bool cancelBusyStances = true)
+        {
+            curJob = newJob;
+        }
+        public void EndCurrentJob(JobCondition condition, bool startNewJob = true, bool canReturnToPool = true) { curJob = null; }
+    }
+
+    public class Pawn : ThingWithComps
+    {
+        public Faction factionInt;
+        public Pawn_JobTracker jobs;
+        public Pawn_MindState mindState = new Pawn_MindState();
+        public RaceProperties RaceProps = new RaceProperties();
+        public bool Dead;
+        public bool Downed;
+        public bool InMentalState;
+        public bool IsColonyMech;
+        public Pawn() { jobs = new Pawn_JobTracker(this); }
+        public Faction Faction => factionInt;
+        public bool IsColonist => factionInt == Faction.OfPlayer && RaceProps.Humanlike;
+        public bool IsFreeColonist => IsColonist;
+        public Job CurJob => jobs?.curJob;
+        public JobDef CurJobDef => CurJob?.def;
+        public bool HostileTo(Thing other) => other is Pawn p && p.Faction != null && Faction != null && p.Faction != Faction;
+    }
+
+    public class Faction
+    {
+        public static readonly Faction OfPlayer = new Faction();
+    }
+
+    public class RoofGrid
+    {
+        private readonly Dictionary<IntVec3, RoofDef> roofs = new Dictionary<IntVec3, RoofDef>();
+        public RoofDef RoofAt(IntVec3 c) => roofs.TryGetValue(c, out RoofDef roof) ? roof : null;
+        public bool Roofed(IntVec3 c) => RoofAt(c) != null;
+        public void SetRoof(IntVec3 c, RoofDef def) { if (def == null) roofs.Remove(c); else roofs[c] = def; }
+    }
+
+    public class TerrainGrid
+    {
+        private readonly Dictionary<IntVec3, TerrainDef> terrain = new Dictionary<IntVec3, TerrainDef>();
+        public TerrainDef defaultTerrain = new TerrainDef { defName = "Soil" };
+        public TerrainDef TerrainAt(IntVec3 c) => terrain.TryGetValue(c, out TerrainDef t) ? t : defaultTerrain;
+        public void SetTerrain(IntVec3 c, TerrainDef def) => terrain[c] = def;
+    }
+
+    public class ThingGrid
+    {
+        private readonly Dictionary<IntVec3, List<Thing>> things = new Dictionary<IntVec3, List<Thing>>();
+        public List<Thing> ThingsListAt(IntVec3 c)
+        {
+            if (!things.TryGetValue(c, out List<Thing> list)) things[c] = list = new List<Thing>();
+            return list;
+        }
+    }
+
+    public class MapPawns
+    {
+        public List<Pawn> AllPawnsSpawned = new List<Pawn>();
+        public List<Pawn> FreeColonists => AllPawnsSpawned.FindAll(p => p.IsFreeColonist);
+    }
+
+    public class SkyManager { public float CurSkyGlow = 1f; }
+    public class PathGrid { public void RecalculatePerceivedPathCostAt(IntVec3 c) { } }
+    public class MapDrawer { public void MapMeshDirty(IntVec3 loc, MapMeshFlagDef flags, bool regenAdjacentCells) { } }
+    public class BiomeDef : Def { public bool disableShadows; }
+    public class TerrainDef : BuildableDef { public Traversability passability; }
+    public class MapMeshFlagDef : Def { }
+    public enum Traversability { Standable, PassThroughOnly, Impassable }
+    public enum FillCategory { None, Partial, Full }
+
+    public class Map
+    {
+        public int uniqueID;
+        public IntVec3 Size;
+        public PlanetTile Tile;
+        public BiomeDef Biome;
+        public RoofGrid roofGrid = new RoofGrid();
+        public TerrainGrid terrainGrid = new TerrainGrid();
+        public ThingGrid thingGrid = new ThingGrid();
+        public MapPawns mapPawns = new MapPawns();
+        public SkyManager skyManager = new SkyManager();
+        public PathGrid pathing = new PathGrid();
+        public MapDrawer mapDrawer = new MapDrawer();
+        public AttackTargetsCache attackTargetsCache = new AttackTargetsCache();
+        public List<MapComponent> components = new List<MapComponent>();
+        public IntVec3 Center => new IntVec3(Size.x / 2, 0, Size.z / 2);
+        public T GetCachedMapComponent<T>() where T : MapComponent => components.OfType<T>().FirstOrDefault();
+        public T GetDetachedMapComponent<T>() where T : MapComponent => GetCachedMapComponent<T>();
+    }
+
     public class Game { }
     public class MapComponent
     {
