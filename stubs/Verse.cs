@@ -468,16 +468,105 @@ namespace Verse
 
 namespace Verse.AI
 {
-    public class Job { }
+    public enum JobTag { NoTag, Misc }
+    public enum JobCondition { None, Ongoing, Succeeded, Incompletable, InterruptForced, InterruptOptional, Errored }
+    public enum TargetIndex { None, A, B, C }
+    public enum ToilCompleteMode { Undefined, Instant, Delay, FinishedBusy, Never }
+    public enum RandomSocialMode { Off, Quiet, Normal, SuperActive }
+
+    public class Job
+    {
+        private static int nextLoadID;
+        public JobDef def;
+        public LocalTargetInfo targetA = LocalTargetInfo.Invalid;
+        public int count = -1;
+        public int loadID;
+        public Job() { loadID = nextLoadID++; }
+        public Job(JobDef def) : this() { this.def = def; }
+        public Job(JobDef def, LocalTargetInfo targetA) : this(def) { this.targetA = targetA; }
+        public LocalTargetInfo GetTarget(TargetIndex ind) => ind == TargetIndex.A ? targetA : LocalTargetInfo.Invalid;
+    }
+
+    public class Toil
+    {
+        public string debugName;
+        public Action initAction;
+        public Action tickAction;
+        public ToilCompleteMode defaultCompleteMode = ToilCompleteMode.Instant;
+        public RandomSocialMode socialMode = RandomSocialMode.Normal;
+    }
+
+    public static class ToilMaker
+    {
+        public static Toil MakeToil(string debugName = "Unnamed") => new Toil { debugName = debugName };
+    }
+
     public abstract class JobDriver
     {
         public Pawn pawn;
         public Job job;
+        public List<Func<bool>> failConditions = new List<Func<bool>>();
+        public List<Action<JobCondition>> finishActions = new List<Action<JobCondition>>();
         public abstract bool TryMakePreToilReservations(bool errorOnFailed);
         protected abstract IEnumerable<Toil> MakeNewToils();
+        public void AddFinishAction(Action<JobCondition> action) => finishActions.Add(action);
+        public void EndJobWith(JobCondition condition) => pawn?.jobs?.EndCurrentJob(condition);
+        public void ReadyForNextToil() { }
     }
-    public class Toil { }
-    public interface IAttackTargetSearcher { }
+
+    public static class ToilFailConditions
+    {
+        public static T FailOn<T>(this T driver, Func<bool> condition) where T : JobDriver
+        {
+            driver.failConditions.Add(condition);
+            return driver;
+        }
+    }
+
+    public static class ReservationUtility
+    {
+        public static bool Reserve(this Pawn p, LocalTargetInfo target, Job job, int maxPawns = 1, int stackCount = -1, ReservationLayerDef layer = null, bool errorOnFailed = true) => true;
+    }
+
+    public class ReservationLayerDef : Def { }
+
+    public interface IAttackTargetSearcher
+    {
+        Thing Thing { get; }
+        Verb CurrentEffectiveVerb { get; }
+    }
+
+    public interface IAttackTarget
+    {
+        Thing Thing { get; }
+        float TargetPriorityFactor { get; }
+        bool ThreatDisabled(IAttackTargetSearcher disabledFor);
+    }
+
+    public class AttackTargetsCache
+    {
+        public List<IAttackTarget> targets = new List<IAttackTarget>();
+        public IEnumerable<IAttackTarget> GetPotentialTargetsFor(IAttackTargetSearcher th) => targets.Where(t => t.Thing != th.Thing);
+    }
+
+    public static class AttackTargetFinder
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static IAttackTarget BestAttackTarget(IAttackTargetSearcher searcher, TargetScanFlags flags, Predicate<Thing> validator = null, float minDist = 0f, float maxDist = 9999f)
+            => null;
+        public static bool IsAutoTargetable(IAttackTarget target) => target != null && !target.Thing.Destroyed;
+    }
+
+    public enum TargetScanFlags { None = 0, NeedLOSToAll = 1, NeedThreat = 2 }
+
+    public class Reachability
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool CanReach(IntVec3 start, LocalTargetInfo dest, PathEndMode peMode, TraverseParms traverseParams) => true;
+    }
+
+    public enum PathEndMode { None, OnCell, Touch, ClosestTouch, InteractionCell }
+    public struct TraverseParms { }
 }
 
 namespace Verse.AI.Group
