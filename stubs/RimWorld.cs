@@ -17,12 +17,18 @@ namespace RimWorld
         private static readonly List<Map> tmpMaps = new List<Map>();
         private static readonly List<Pawn> tmpPawns = new List<Pawn>();
 
+        private bool entriesDirty = true;
+        public void MarkColonistsDirty() => entriesDirty = true;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void CheckRecacheEntries() { }
     }
 
     public class Selector
     {
+        public List<object> SelectedObjects = new List<object>();
+        public Thing SingleSelectedThing => SelectedObjects.Count == 1 ? SelectedObjects[0] as Thing : null;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void HandleMapClicks() { }
 

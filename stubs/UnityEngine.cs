@@ -104,6 +104,8 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public float xMin => x;
         public float yMin => y;
+        public float xMax => x + width;
+        public float yMax => y + height;
     }
 
     public struct Color
@@ -206,6 +208,7 @@ namespace UnityEngine
 
     public class Shader : Object
     {
+        public Shader() { }
         public static int PropertyToID(string name) => name.GetHashCode();
     }
 
@@ -224,6 +227,9 @@ namespace UnityEngine
         public void SetColor(int id, Color c) => color = c;
         public void SetColor(string name, Color c) => color = c;
         public void SetTexture(string name, Texture t) => mainTexture = t;
+        public Color GetColor(int id) => color;
+        public bool HasProperty(int id) => true;
+        public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
     }
 
     public class MaterialPropertyBlock
@@ -240,7 +246,11 @@ namespace UnityEngine
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submesh, MaterialPropertyBlock props) { }
     }
 
-    public class Camera : Object { }
+    public class Camera : Object
+    {
+        /// <summary>Plain top-down projection: one cell is 50 pixels, x to the right, z up the screen.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position) => new Vector3(position.x * 50f, position.z * 50f, position.y);
+    }
 
     public enum EventType { MouseDown, MouseUp, KeyDown, KeyUp, Repaint, Layout, Used }
     public enum TextAnchor { UpperLeft, MiddleCenter, MiddleLeft }
@@ -263,7 +273,19 @@ namespace UnityEngine
         public static int width = 1920, height = 1080;
     }
 
-    public class GUIStyle { }
+    public class GUIStyleState { public Color textColor = Color.white; }
+    public class GUIContent { public string text; public GUIContent(string text) { this.text = text; } }
+    public class GUIStyle
+    {
+        public GUIStyleState normal = new GUIStyleState();
+        public TextAnchor alignment;
+        public int fontSize = 12;
+        public bool richText;
+        public bool wordWrap;
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { normal.textColor = other.normal.textColor; alignment = other.alignment; fontSize = other.fontSize; richText = other.richText; wordWrap = other.wordWrap; }
+        public Vector2 CalcSize(GUIContent content) => new Vector2((content.text?.Length ?? 0) * fontSize * 0.6f, fontSize * 1.5f);
+    }
     public class GUISkin { public GUIStyle label = new GUIStyle(); }
 
     public static class GUI

@@ -388,7 +388,11 @@ namespace Verse
         public T GetDetachedMapComponent<T>() where T : MapComponent => GetCachedMapComponent<T>();
     }
 
-    public class Game { }
+    public class Game
+    {
+        public List<Map> Maps = new List<Map>();
+        public Map CurrentMap;
+    }
     public class MapComponent
     {
         public Map map;
@@ -576,5 +580,15 @@ namespace Verse.AI.Group
 
 namespace Verse.Sound
 {
-    public class Sustainer { }
+    public class Sustainer
+    {
+        public SoundDef def;
+        public SoundInfo info;
+        public int lastMaintainTick;
+        private bool ended;
+        public Sustainer(SoundDef def, SoundInfo info) { this.def = def; this.info = info; }
+        public bool Ended => ended;
+        public void Maintain() => lastMaintainTick = Find.TickManager.TicksGame;
+        public void End() => ended = true;
+    }
 }
