@@ -8,7 +8,59 @@ using Verse;
 
 namespace SmashTools
 {
-    public struct Rot8 { }
+    /// <summary>Eight-way rotation: 0-3 are the cardinals as in Rot4, 4 NorthEast, 5 SouthEast, 6 SouthWest, 7 NorthWest.</summary>
+    public struct Rot8 : IEquatable<Rot8>
+    {
+        private static readonly float[] Angles = { 0f, 90f, 180f, 270f, 45f, 135f, 225f, 315f };
+        private byte rotInt;
+        public Rot8(int rotInt) { this.rotInt = (byte)(((rotInt % 8) + 8) % 8); }
+        public static Rot8 North => new Rot8(0);
+        public static Rot8 East => new Rot8(1);
+        public static Rot8 South => new Rot8(2);
+        public static Rot8 West => new Rot8(3);
+        public static Rot8 NorthEast => new Rot8(4);
+        public static Rot8 SouthEast => new Rot8(5);
+        public static Rot8 SouthWest => new Rot8(6);
+        public static Rot8 NorthWest => new Rot8(7);
+        public int AsInt => rotInt;
+        public float AsAngle => Angles[rotInt];
+        public float AsRotationAngle => AsAngle;
+        public bool IsDiagonal => rotInt >= 4;
+        public static Rot8 FromAngle(float angle)
+        {
+            int step = Mathf.RoundToInt(Mathf.Repeat(angle, 360f) / 45f) % 8;
+            return step switch { 0 => North, 1 => NorthEast, 2 => East, 3 => SouthEast, 4 => South, 5 => SouthWest, 6 => West, _ => NorthWest };
+        }
+        public static explicit operator Rot4(Rot8 rot) => rot.rotInt switch { 4 or 5 => Rot4.East, 6 or 7 => Rot4.West, _ => new Rot4(rot.rotInt) };
+        public static implicit operator Rot8(Rot4 rot) => new Rot8(rot.AsInt);
+        public static bool operator ==(Rot8 a, Rot8 b) => a.rotInt == b.rotInt;
+        public static bool operator !=(Rot8 a, Rot8 b) => a.rotInt != b.rotInt;
+        public bool Equals(Rot8 o) => this == o;
+        public override bool Equals(object o) => o is Rot8 r && r == this;
+        public override int GetHashCode() => rotInt;
+    }
+
+    public static class Ext_Math
+    {
+        public static float ClampAngle(this float angle) => Mathf.Repeat(angle, 360f);
+        public static float RotateAngle(this float angle, float by) => (angle + by).ClampAngle();
+        public static Quaternion ToQuat(this float angle) => Quaternion.Euler(0f, angle, 0f);
+        public static float AngleFlat(this Vector3 v) => v.x == 0f && v.z == 0f ? 0f : (Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg).ClampAngle();
+        public static float MagnitudeHorizontal(this Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
+        public static float MagnitudeHorizontalSquared(this Vector3 v) => v.x * v.x + v.z * v.z;
+        public static IntVec3 ToIntVec3(this Vector3 v) => IntVec3.FromVector3(v);
+        public static Vector2 ToVector2(this IntVec2 v) => new Vector2(v.x, v.z);
+        public static float AngleToCell(this IntVec3 from, IntVec3 to) => (to - from).ToVector3().AngleFlat();
+        /// <summary>Rotates the point clockwise by angle degrees about the origin (x right, y up).</summary>
+        public static Vector2 RotatePointClockwise(this Vector2 point, float angle)
+        {
+            float rad = -angle * Mathf.Deg2Rad;
+            float cos = Mathf.Cos(rad), sin = Mathf.Sin(rad);
+            return new Vector2(point.x * cos - point.y * sin, point.x * sin + point.y * cos);
+        }
+        public static Vector3 PointFromAngle(Vector3 center, float radius, float angle)
+            => center + new Vector3(Mathf.Sin(angle * Mathf.Deg2Rad), 0f, Mathf.Cos(angle * Mathf.Deg2Rad)) * radius;
+    }
     public enum RotationDirection { None, Clockwise, Counterclockwise }
     public abstract class BaseTargeter
     {
