@@ -73,6 +73,22 @@ namespace SmashTools
         public virtual void TargeterUpdate() { }
     }
     public interface IMaterialCacheTarget { }
+
+    public static class SmashLog
+    {
+        public static void Error(string text) => Log.Error(text);
+    }
+
+    public static class MaterialPresets
+    {
+        public static readonly Material SelectionBracketMat = new Material(ShaderDatabase.Transparent);
+    }
+
+    public static class ShaderExtensions
+    {
+        public static bool SupportsMaskTex(this Shader shader) => false;
+        public static bool SupportsRGBMaskTex(this Shader shader) => false;
+    }
 }
 
 namespace SmashTools.Targeting
@@ -83,6 +99,17 @@ namespace SmashTools.Targeting
 
 namespace SmashTools.Rendering
 {
-    public struct TransformData { }
-    public struct Transform { }
+    public struct TransformData
+    {
+        public Vector3 position;
+        public Rot8 orientation;
+        public float rotation;
+        public TransformData(Vector3 position, Rot8 orientation, float rotation = 0f) { this.position = position; this.orientation = orientation; this.rotation = rotation; }
+    }
+
+    public class Transform
+    {
+        public Vector3 position;
+        public float rotation;
+    }
 }

@@ -2,6 +2,7 @@
 // not the framework. Only the types and members the mod calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using RimWorld;
 using RimWorld.Planet;
@@ -20,6 +21,29 @@ namespace Vehicles
     {
         public VehicleIgnitionController ignition;
         public CompVehicleLauncher CompVehicleLauncher;
+        public CompFueledTravel CompFueledTravel;
+        public CompVehicleTurrets CompVehicleTurrets;
+        public List<VehicleRoleHandler> handlers = new List<VehicleRoleHandler>();
+        public VehiclePather vehiclePather = new VehiclePather();
+        public VehicleDrawTracker DrawTracker = new VehicleDrawTracker();
+        public PatternData patternData = new PatternData();
+        public EventManager<VehicleEventDef> EventRegistry = new EventManager<VehicleEventDef>();
+        public SmashTools.Rendering.Transform Transform = new SmashTools.Rendering.Transform();
+        public Rot8 FullRotation;
+        public MovementPermissions MovementPermissions = MovementPermissions.Flight;
+        public AerialVehicleInFlight aerialVehicle;
+
+        public VehicleDef VehicleDef => def as VehicleDef;
+        public Graphic_Vehicle VehicleGraphic => VehicleDef?.graphic as Graphic_Vehicle ?? new Graphic_Vehicle();
+        public List<Pawn> AllPawnsAboard => handlers.SelectMany(h => h.thingOwner.OfType<Pawn>()).ToList();
+        public bool HasEnoughOperators => handlers.All(h => h.RoleFulfilled);
+        public bool CanMoveFinal => HasEnoughOperators && CompFueledTravel is not { EmptyTank: true };
+        public AerialVehicleInFlight GetAerialVehicle() => aerialVehicle;
+        public float GetStatValue(VehicleStatDef stat) => stat?.defaultBaseValue ?? 0f;
+        public CellRect VehicleRect(IntVec3 center, Rot4 rot, bool maxSizePossible = false) => GenAdj.OccupiedRect(center, rot, def.Size);
+        public void ReclaimPosition() { }
+        public void StopSustainerOnVehicle(VehicleSustainerEventEntry<VehicleEventDef> entry) { }
+        public void Comps_PostDraw() { }
 
         public virtual DamageWorker.DamageResult TakeDamage(DamageInfo dinfo, IntVec2 cell) => new DamageWorker.DamageResult();
 
@@ -86,7 +110,89 @@ namespace Vehicles
         }
     }
 
-    public class VehicleRoleHandler { }
+    [Flags] public enum HandlingTypeFlags { None = 0, Movement = 1, Turret = 2 }
+    public static class HandlingType { public const HandlingTypeFlags None = HandlingTypeFlags.None, Movement = HandlingTypeFlags.Movement, Turret = HandlingTypeFlags.Turret; }
+    [Flags] public enum MovementPermissions { None = 0, Land = 1, Water = 2, Flight = 4 }
+
+    public class VehicleRole
+    {
+        public string key;
+        public HandlingTypeFlags HandlingTypes;
+        public int Slots = 1;
+        public int SlotsToOperate;
+        public List<string> TurretIds = new List<string>();
+    }
+
+    public class VehicleRoleHandler
+    {
+        public VehicleRole role = new VehicleRole();
+        public ThingOwner thingOwner = new ThingOwner();
+        public bool AreSlotsAvailable => thingOwner.Count < role.Slots;
+        public bool RoleFulfilled => thingOwner.Count >= role.SlotsToOperate;
+        public bool CanOperateRole(Pawn pawn) => pawn != null && !pawn.Dead && !pawn.Downed;
+    }
+
+    public class VehicleStatDef : Def { public float defaultBaseValue; }
+    [DefOf] public static class VehicleStatDefOf { public static VehicleStatDef CargoCapacity; }
+
+    public class VehicleEventDef : Def { }
+    [DefOf] public static class VehicleEventDefOf { public static VehicleEventDef IgnitionOn, AerialVehicleLaunch, AerialVehicleLanding, AerialVehicleLeftMap; }
+    public class VehicleSustainerEventEntry<T> where T : Def { public T start; public T stop; public SoundDef value; }
+
+    public class EventTrigger
+    {
+        public List<Action> actions = new List<Action>();
+        public void ExecuteEvents() { foreach (Action action in actions) action(); }
+    }
+    public class EventManager<T> where T : Def
+    {
+        private readonly Dictionary<T, EventTrigger> events = new Dictionary<T, EventTrigger>();
+        public EventTrigger this[T key] => key == null ? new EventTrigger() : events.TryGetValue(key, out EventTrigger t) ? t : events[key] = new EventTrigger();
+    }
+
+    public class VehiclePather
+    {
+        public bool Moving;
+        public void StopDead() => Moving = false;
+    }
+
+    public class CompFueledTravel : VehicleComp
+    {
+        public float Fuel;
+        public bool EmptyTank => Fuel <= 0f;
+        public void ConsumeFuel(float amount) => Fuel = Math.Max(0f, Fuel - amount);
+    }
+
+    public class CompVehicleTurrets : VehicleComp
+    {
+        public List<VehicleTurret> Turrets = new List<VehicleTurret>();
+        public bool Deploying;
+    }
+
+    public class VehicleDrawTracker { public Turret_RecoilTracker recoilTracker = new Turret_RecoilTracker(); }
+
+    public class Graphic_Rgb : Graphic
+    {
+        public Material MatAtFull(Rot8 rot) => MatSingle;
+    }
+    public class Graphic_Vehicle : Graphic_Rgb
+    {
+        public bool EastRotated, SouthRotated, WestFlipped, EastDiagonalRotated, WestDiagonalRotated;
+    }
+
+    public class VehicleReservationManager : MapComponent
+    {
+        public VehicleReservationManager(Map map) : base(map) { }
+        public void ClearReservedFor(VehiclePawn vehicle) { }
+        public void RemoveAllListerFor(VehiclePawn vehicle) { }
+    }
+    public class VehiclePositionManager : MapComponent
+    {
+        public VehiclePositionManager(Map map) : base(map) { }
+        public void ReleaseClaimed(VehiclePawn vehicle) { }
+    }
+
+    public class Command_ActionPawnDrawer : Command_Action { }
 
     public class VehicleTurret : IExposable
     {
@@ -119,12 +225,62 @@ namespace Vehicles
         protected virtual void DrawTargeter() { }
     }
 
-    public class Turret_RecoilTracker { }
-    public class RecoilProperties { }
-    public class Graphic_Turret { }
-    public class GraphicDataRGB { }
-    public class PatternData { }
+    public class RecoilProperties
+    {
+        public float distanceTotal;
+        public float distancePerTick;
+        public float speedMultiplierPostRecoil = 1f;
+    }
+
+    /// <summary>Pushes a turret back along an angle by distanceTotal, then returns it over the following ticks.</summary>
+    public class Turret_RecoilTracker
+    {
+        private readonly RecoilProperties recoil;
+        private bool recovering;
+        public float Recoil { get; private set; }
+        public float Angle { get; private set; }
+        public Turret_RecoilTracker() : this(new RecoilProperties()) { }
+        public Turret_RecoilTracker(RecoilProperties recoil) { this.recoil = recoil; }
+        public void Notify_TurretRecoil(float angle) { Angle = angle; recovering = false; Recoil = recoil.distanceTotal; }
+        public void Notify_TurretRecoil(VehicleTurret turret, float angle) => Notify_TurretRecoil(angle);
+        public bool RecoilTick()
+        {
+            if (Recoil <= 0f) return false;
+            Recoil = Math.Max(0f, Recoil - recoil.distancePerTick * (recovering ? recoil.speedMultiplierPostRecoil : 1f));
+            recovering = true;
+            return true;
+        }
+    }
+
+    public class Graphic_Turret : Graphic_Rgb
+    {
+        public Texture2D TexAt(Rot8 rot) => BaseContent.WhiteTex;
+        public Texture2D MaskAt(Rot8 rot) => null;
+    }
+
+    public class GraphicDataRGB : GraphicData
+    {
+        public ShaderTypeDef shaderType;
+        private Graphic_Turret graphic;
+        public Graphic Graphic => graphic ??= new Graphic_Turret { data = this, drawSize = drawSize, path = texPath, color = color };
+        public void CopyFrom(GraphicDataRGB other)
+        {
+            texPath = other.texPath; drawSize = other.drawSize; drawOffset = other.drawOffset; graphicClass = other.graphicClass; color = other.color; shaderType = other.shaderType;
+            graphic = null;
+        }
+        public void CopyDrawData(GraphicDataRGB other) { drawSize = other.drawSize; drawOffset = other.drawOffset; }
+        public void Init(IMaterialCacheTarget target) => graphic = null;
+    }
+
+    public class PatternData { public PatternDef patternDef; }
     public class PatternDef : Def { }
+    [DefOf] public static class PatternDefOf { public static PatternDef Default; }
+
+    public static class RGBMaterialPool
+    {
+        public static void CacheMaterialsFor(IMaterialCacheTarget target, PatternDef patternDef) { }
+        public static void SetProperties(IMaterialCacheTarget target, GraphicDataRGB data, Func<Rot8, Texture2D> tex, Func<Rot8, Texture2D> mask) { }
+    }
 
     public class LandingTargeter : SmashTools.BaseTargeter
     {
@@ -196,7 +352,10 @@ namespace Vehicles
         public static bool Standable(this IntVec3 cell, VehicleDef vehicleDef, Map map) => cell.InBounds(map);
     }
 
-    public class VehicleDef : ThingDef { }
+    public class VehicleDef : ThingDef
+    {
+        public List<VehicleSustainerEventEntry<VehicleEventDef>> soundSustainersOnEvent;
+    }
 
     public static class Ext_Thing
     {
@@ -241,6 +400,19 @@ namespace Vehicles.World
 
 namespace Vehicles.Rendering
 {
-    public struct TurretDrawData { }
-    public struct PreRenderResults { }
+    public class TurretDrawData
+    {
+        public GraphicDataRGB graphicData;
+        public Graphic_Turret graphic;
+    }
+
+    public struct PreRenderResults
+    {
+        public bool valid;
+        public bool draw;
+        public Vector3 position;
+        public Quaternion quaternion;
+        public Mesh mesh;
+        public Material material;
+    }
 }

@@ -75,6 +75,7 @@ namespace Verse
         public virtual Material MatSingle => new Material((Shader)null);
         public virtual Material MatAt(Rot4 rot, Thing thing = null) => MatSingle;
         public virtual Mesh MeshAt(Rot4 rot) => MeshPool.GridPlane(drawSize);
+        public Vector3 DrawOffset(Rot4 rot) => data?.drawOffset ?? Vector3.zero;
     }
 
 
