@@ -194,12 +194,158 @@ namespace Vehicles
 
     public class Command_ActionPawnDrawer : Command_Action { }
 
+    public enum TurretType { Static, Rotatable }
+
+    public class TurretCooldownProperties { public float heatPerShot; }
+    public class FireMode { public float forcedMissRadius; public bool canMiss = true; }
+
+    public class AnimationProperties
+    {
+        public ThingDef moteDef;
+        public Vector3 offset;
+        public Color color = Color.white;
+        public float rotationRate;
+        public float scale = 1f;
+        public FloatRange exactRotation, angleThrown, speedThrown, growthRate, deceleration;
+        public float fixedAcceleration;
+        public int cycles = 1;
+        public int animationType;
+    }
+
+    public class VehicleTurretDef : Def
+    {
+        public TurretType turretType = TurretType.Rotatable;
+        public float maxRange = -1f;
+        public float minRange;
+        public float projectileOffset;
+        public float projectileSpeed = -1f;
+        public Def attachProjectileFlag;
+        public float rotationSpeed = 1f;
+        public SoundDef shotSound;
+        public ThingDef projectile;
+        public List<ThingDef> ammunition;
+        public TurretCooldownProperties cooldown = new TurretCooldownProperties();
+        public List<AnimationProperties> motes;
+        public List<FireMode> fireModes = new List<FireMode> { new FireMode() };
+        public GraphicDataRGB graphicData;
+    }
+
+    public class VehicleTurretRender
+    {
+        public Vector2 north, east, south, west;
+        public Vector2 OffsetFor(Rot8 rot) => ((Rot4)rot).AsInt switch { 0 => north, 1 => east, 2 => south, _ => west };
+    }
+
+    public class VehicleTurretEventDef : Def { }
+    [DefOf] public static class VehicleTurretEventDefOf { public static VehicleTurretEventDef ShotFired; }
+
+    public class CompTurretProjectileProperties : ThingComp
+    {
+        public float speed;
+        public Def hitflags;
+        public CompTurretProjectileProperties(Thing parent) { this.parent = parent as ThingWithComps; }
+    }
+
+    /// <summary>Plain hit chances for a turret shot: aim falls off with distance over the turret's range.</summary>
+    public struct TurretShotReport
+    {
+        public float AimOnTargetChance;
+        public float AimOnTargetChanceWithSize;
+        public float PassCoverChance;
+        private Thing cover;
+        public static TurretShotReport HitReportFor(Thing caster, VehicleTurret turret, LocalTargetInfo target)
+        {
+            float range = turret.MaxRange > 0f && turret.MaxRange < 9999f ? turret.MaxRange : 100f;
+            float distance = (target.Cell - caster.Position).LengthHorizontal;
+            float aim = Mathf.Clamp01(1f - distance / (range * 2f));
+            return new TurretShotReport { AimOnTargetChance = aim, AimOnTargetChanceWithSize = aim, PassCoverChance = 1f };
+        }
+        public Thing GetRandomCoverToMissInto() => cover;
+    }
+
+    public static class TurretTargeter
+    {
+        public static VehicleTurret Turret;
+    }
+
+    public static class TargetingHelper
+    {
+        public static bool TryGetTarget(VehicleTurret turret, ref LocalTargetInfo target) => target.IsValid;
+    }
+
+    public class VehicleModSettings { public DebugSettingsVehicles debug = new DebugSettingsVehicles(); }
+    public class DebugSettingsVehicles { public bool debugShootAnyTurret; }
+    public static class VehicleMod { public static VehicleModSettings settings = new VehicleModSettings(); }
+
+    public static class VehicleGhostUtility
+    {
+        public static readonly Color whiteGhostColor = new Color(1f, 1f, 1f, 0.5f);
+    }
+
     public class VehicleTurret : IExposable
     {
         public VehiclePawn vehicle;
         public LocalTargetInfo targetInfo = LocalTargetInfo.Invalid;
         public int shellCount;
-        private SmashTools.Rendering.Transform transform;
+        private SmashTools.Rendering.Transform transform = new SmashTools.Rendering.Transform();
+        public VehicleTurretDef def;
+        public VehicleTurret reference;
+        public VehicleTurret attachedTo;
+        public string key;
+        public string groupKey;
+        public Vector2 angleRestricted;
+        public float restrictedTheta;
+        public float defaultAngleRotated;
+        public float DrawLayerOffset;
+        public bool AutoTarget = true;
+        public bool IsManned;
+        public ThingDef loadedAmmo;
+        public Turret_RecoilTracker recoilTracker;
+        public VehicleTurretRender renderProperties = new VehicleTurretRender();
+        public List<TurretDrawData> TurretGraphics;
+        public int ticksSinceLastShot;
+        public float currentHeatRate;
+        public int currentFireMode;
+        public EventManager<VehicleTurretEventDef> EventRegistry = new EventManager<VehicleTurretEventDef>();
+        public static Func<VehicleTurret, Projectile> LaunchProjectileCE;
+        protected float rotationTargeted;
+        protected bool ticking;
+
+        public float TurretRotation { get => transform.rotation; set => transform.rotation = value.ClampAngle(); }
+        public float TurretRotationTargeted { get => rotationTargeted; set => rotationTargeted = value.ClampAngle(); }
+        public FireMode CurrentFireMode => def.fireModes[currentFireMode];
+        public float MinRange => def?.minRange ?? 0f;
+        public float MaxRange => def == null || def.maxRange < 0f ? 9999f : def.maxRange;
+        public ThingDef ProjectileDef => loadedAmmo?.projectile != null ? loadedAmmo : def?.projectile;
+        public GraphicDataRGB GraphicData => def?.graphicData;
+        public Graphic_Turret Graphic => GraphicData?.Graphic as Graphic_Turret;
+        public Material Material => Graphic?.MatAt(Rot4.North);
+        public bool NoGraphic => GraphicData == null;
+        public bool ShouldDraw => true;
+        public bool IsTargetable => def?.turretType == TurretType.Rotatable;
+        public bool GizmoHighlighted => false;
+        public bool ComponentDisabled => false;
+        public bool CanOverheat => def?.cooldown != null && def.cooldown.heatPerShot > 0f;
+        public bool RotationAligned => Mathf.Abs(Mathf.DeltaAngle(TurretRotation, TurretRotationTargeted)) < 0.1f;
+        public Vector3 TurretLocation => vehicle.DrawPos + DrawPosition(vehicle.FullRotation);
+        public Vector3 DrawPosition(Rot8 rot)
+        {
+            Vector2 offset = renderProperties.OffsetFor(rot);
+            return new Vector3(offset.x, 0f, offset.y);
+        }
+        public bool InRange(LocalTargetInfo target)
+        {
+            float distance = (target.CenterVector3 - TurretLocation).MagnitudeHorizontal();
+            return distance >= MinRange && distance <= MaxRange;
+        }
+        public void StartTicking() => ticking = true;
+        public void ConsumeChamberedShot() { if (shellCount > 0) shellCount--; }
+        public bool TryFindShootLineFromTo(IntVec3 root, LocalTargetInfo target, out ShootLine resultingLine)
+        {
+            resultingLine = new ShootLine(root, target.Cell);
+            return GenSight.LineOfSight(root, target.Cell, vehicle.Map);
+        }
+        public static void DrawAngleLines(Vector3 location, Vector2 angleRange, float minRange, float maxRange, float theta, float additionalAngle = 0f) { }
 
         public VehicleTurret() { }
         public VehicleTurret(VehiclePawn vehicle) { this.vehicle = vehicle; }

@@ -46,8 +46,35 @@ namespace Verse
         public IntVec2 size = new IntVec2(1, 1);
         public List<CompProperties> comps = new List<CompProperties>();
         public bool rotatable = true;
+        public bool useHitPoints = true;
+        public int maxHitPoints = 100;
+        public Traversability passability;
+        public FillCategory Fillage;
+        public bool CanBenefitFromCover;
+        public AltitudeLayer altitudeLayer = AltitudeLayer.Item;
+        public ProjectileProperties projectile;
         public IntVec2 Size => size;
         public T GetCompProperties<T>() where T : CompProperties => comps?.OfType<T>().FirstOrDefault();
+    }
+
+    public class ProjectileProperties { public float speed = 1f; public bool flyOverhead; }
+
+    public struct FloatRange
+    {
+        public float min, max;
+        public FloatRange(float min, float max) { this.min = min; this.max = max; }
+        public float RandomInRange => Rand.Range(min, max);
+    }
+
+    public static class Vector3Utility
+    {
+        /// <summary>Rotates the vector clockwise (seen from above) about the y axis by angle degrees.</summary>
+        public static Vector3 RotatedBy(this Vector3 v, float angle)
+        {
+            float rad = angle * Mathf.Deg2Rad;
+            float cos = Mathf.Cos(rad), sin = Mathf.Sin(rad);
+            return new Vector3(v.x * cos + v.z * sin, v.y, v.z * cos - v.x * sin);
+        }
     }
 
     public class JobDef : Def { public Type driverClass; public string reportString; public bool casualInterruptible = true; }
@@ -260,6 +287,9 @@ namespace Verse
         public virtual Vector3 DrawPos => Position.ToVector3Shifted();
         public virtual string LabelShort => def?.label;
         public string Label => LabelShort;
+        public string LabelShortCap => LabelShort;
+        public int HitPoints = 100;
+        public virtual Graphic Graphic => def?.graphic;
         public virtual void SpawnSetup(Map map, bool respawningAfterLoad) { mapInt = map; }
         public virtual void DeSpawn(DestroyMode mode = DestroyMode.Vanish) { mapInt = null; }
         public virtual void Destroy(DestroyMode mode = DestroyMode.Vanish)
@@ -282,7 +312,17 @@ namespace Verse
     }
 
     public class ThingOwner : List<Thing> { }
-    public class ThingWithComps : Thing { }
+    public class ThingComp { public ThingWithComps parent; }
+    public class ThingWithComps : Thing
+    {
+        public List<ThingComp> AllComps = new List<ThingComp>();
+        public bool TryAddComp(ThingComp comp)
+        {
+            comp.parent = this;
+            AllComps.Add(comp);
+            return true;
+        }
+    }
 
     public class RaceProperties { public bool Animal; public bool Humanlike = true; }
     public class Pawn_MindState { public Thing enemyTarget; }
@@ -440,6 +480,70 @@ namespace Verse
         public static bool Standable(this IntVec3 c, Map map) => c.InBounds(map);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool Walkable(this IntVec3 c, Map map) => c.InBounds(map);
+    }
+
+    [Flags] public enum ProjectileHitFlags { None = 0, IntendedTarget = 1, NonTargetPawns = 2, NonTargetWorld = 4, All = 7 }
+
+    public class Projectile : ThingWithComps
+    {
+        public Thing launcher;
+        public Vector3 origin;
+        public LocalTargetInfo usedTarget;
+        public LocalTargetInfo intendedTarget;
+        public ProjectileHitFlags HitFlags = ProjectileHitFlags.All;
+        public void Launch(Thing launcher, Vector3 origin, LocalTargetInfo usedTarget, LocalTargetInfo intendedTarget, ProjectileHitFlags hitFlags, bool preventFriendlyFire = false, Thing equipment = null, ThingDef targetCoverDef = null)
+        {
+            this.launcher = launcher;
+            this.origin = origin;
+            this.usedTarget = usedTarget;
+            this.intendedTarget = intendedTarget;
+            HitFlags = hitFlags;
+        }
+    }
+
+    public struct ShootLine
+    {
+        private IntVec3 source;
+        private IntVec3 dest;
+        public ShootLine(IntVec3 source, IntVec3 dest) { this.source = source; this.dest = dest; }
+        public IntVec3 Source => source;
+        public IntVec3 Dest => dest;
+        public void ChangeDestToMissWild(float aimOnChance, bool flyOverhead, Map map)
+        {
+            IntVec3 offset = GenRadial.RadialPattern[Rand.Range(1, GenRadial.NumCellsInRadius(2.9f))];
+            dest += offset;
+        }
+    }
+
+    public class Mote : Thing
+    {
+        public Vector3 exactPosition;
+        public float exactRotation;
+        public Color instanceColor = Color.white;
+        public float rotationRate;
+        public float Scale = 1f;
+    }
+    public class MoteThrown : Mote
+    {
+        public Vector3 velocity;
+        public void SetVelocity(float angle, float speed) => velocity = new Vector3(0f, 0f, speed).RotatedBy(angle);
+    }
+    public class MoteThrownExpand : MoteThrown { public float growthRate; }
+    public class MoteThrownSlowToSpeed : MoteThrownExpand
+    {
+        public float deceleration, fixedAcceleration, decelerationAngle;
+        public void SetDecelerationRate(float deceleration, float fixedAcceleration, float angle)
+        {
+            this.deceleration = deceleration;
+            this.fixedAcceleration = fixedAcceleration;
+            decelerationAngle = angle;
+        }
+    }
+
+    public static class MoteUtility
+    {
+        public static bool ShouldSpawnMotesAt(this Vector3 loc, Map map, bool drawOffscreen = true) => loc.ToIntVec3().InBounds(map);
+        private static IntVec3 ToIntVec3(this Vector3 v) => IntVec3.FromVector3(v);
     }
 
     public static class MeshPool
