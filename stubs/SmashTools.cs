@@ -26,6 +26,7 @@ namespace SmashTools
         public float AsAngle => Angles[rotInt];
         public float AsRotationAngle => AsAngle;
         public bool IsDiagonal => rotInt >= 4;
+        public bool IsHorizontal => rotInt != 0 && rotInt != 2;
         public static Rot8 FromAngle(float angle)
         {
             int step = Mathf.RoundToInt(Mathf.Repeat(angle, 360f) / 45f) % 8;
@@ -45,11 +46,6 @@ namespace SmashTools
         public static float ClampAngle(this float angle) => Mathf.Repeat(angle, 360f);
         public static float RotateAngle(this float angle, float by) => (angle + by).ClampAngle();
         public static Quaternion ToQuat(this float angle) => Quaternion.Euler(0f, angle, 0f);
-        public static float AngleFlat(this Vector3 v) => v.x == 0f && v.z == 0f ? 0f : (Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg).ClampAngle();
-        public static float MagnitudeHorizontal(this Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
-        public static float MagnitudeHorizontalSquared(this Vector3 v) => v.x * v.x + v.z * v.z;
-        public static IntVec3 ToIntVec3(this Vector3 v) => IntVec3.FromVector3(v);
-        public static Vector2 ToVector2(this IntVec2 v) => new Vector2(v.x, v.z);
         public static float AngleToCell(this IntVec3 from, IntVec3 to) => (to - from).ToVector3().AngleFlat();
         /// <summary>Rotates the point clockwise by angle degrees about the origin (x right, y up).</summary>
         public static Vector2 RotatePointClockwise(this Vector2 point, float angle)
@@ -111,5 +107,6 @@ namespace SmashTools.Rendering
     {
         public Vector3 position;
         public float rotation;
+        public Vector3 scale = Vector3.one;
     }
 }

@@ -68,6 +68,12 @@ namespace Verse
 
     public static class Vector3Utility
     {
+        public static float AngleFlat(this Vector3 v) => v.x == 0f && v.z == 0f ? 0f : Mathf.Repeat(Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg, 360f);
+        public static float MagnitudeHorizontal(this Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
+        public static float MagnitudeHorizontalSquared(this Vector3 v) => v.x * v.x + v.z * v.z;
+        public static IntVec3 ToIntVec3(this Vector3 v) => IntVec3.FromVector3(v);
+        public static Vector2 ToVector2(this IntVec2 v) => new Vector2(v.x, v.z);
+
         /// <summary>Rotates the vector clockwise (seen from above) about the y axis by angle degrees.</summary>
         public static Vector3 RotatedBy(this Vector3 v, float angle)
         {
@@ -543,7 +549,6 @@ namespace Verse
     public static class MoteUtility
     {
         public static bool ShouldSpawnMotesAt(this Vector3 loc, Map map, bool drawOffscreen = true) => loc.ToIntVec3().InBounds(map);
-        private static IntVec3 ToIntVec3(this Vector3 v) => IntVec3.FromVector3(v);
     }
 
     public static class MeshPool

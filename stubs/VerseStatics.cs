@@ -209,6 +209,14 @@ namespace Verse
         public static Map CurrentMap => Current.Game?.CurrentMap;
     }
 
+    public static class CameraJumper
+    {
+        public enum MovementMode { Pan, Cut }
+        public static void TryHideWorld() { }
+        public static void TryShowWorld() { }
+        public static void TryJump(IntVec3 cell, Map map, MovementMode mode = MovementMode.Pan) { }
+    }
+
     public static class UI
     {
         public static IntVec3 MouseCell() => IntVec3.FromVector3(MouseMapPosition());
@@ -322,14 +330,6 @@ namespace Verse.Sound
 
 namespace RimWorld
 {
-    public static class CameraJumper
-    {
-        public enum MovementMode { Pan, Cut }
-        public static void TryHideWorld() { }
-        public static void TryShowWorld() { }
-        public static void TryJump(IntVec3 cell, Map map, MovementMode mode = MovementMode.Pan) { }
-    }
-
     public static class GenCelestial
     {
         public enum LightType { Shadow, LightingSun, LightingMoon }
