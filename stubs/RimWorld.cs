@@ -40,6 +40,7 @@ namespace RimWorld
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DrawSelectionBracketFor(object obj, Material overrideMat = null) { }
+        public static Dictionary<object, float> SelectTimes = new Dictionary<object, float>();
     }
 
     public class GameEnder
@@ -49,6 +50,11 @@ namespace RimWorld
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CheckOrUpdateGameOver() { }
+    }
+
+    public class CompLaunchable : ThingComp
+    {
+        public static readonly Texture2D TargeterMouseAttachment = BaseContent.WhiteTex;
     }
 
     public class FloatMenuContext { }
@@ -89,11 +95,43 @@ namespace RimWorld
 
 namespace RimWorld.Planet
 {
-    public struct GlobalTargetInfo { }
-    public struct PlanetTile { }
-    public class WorldObject { }
+    public struct PlanetTile : IEquatable<PlanetTile>
+    {
+        public int tileId;
+        public PlanetTile(int tileId) { this.tileId = tileId; }
+        public static PlanetTile Invalid => new PlanetTile(-1);
+        public bool Valid => tileId >= 0;
+        public static implicit operator int(PlanetTile tile) => tile.tileId;
+        public static implicit operator PlanetTile(int tileId) => new PlanetTile(tileId);
+        public static bool operator ==(PlanetTile a, PlanetTile b) => a.tileId == b.tileId;
+        public static bool operator !=(PlanetTile a, PlanetTile b) => a.tileId != b.tileId;
+        public bool Equals(PlanetTile o) => this == o;
+        public override bool Equals(object o) => o is PlanetTile t && t == this;
+        public override int GetHashCode() => tileId;
+        public override string ToString() => tileId.ToString();
+    }
+
+    public struct GlobalTargetInfo
+    {
+        private readonly PlanetTile tileInt;
+        private readonly IntVec3 cellInt;
+        private readonly Map mapInt;
+        private readonly WorldObject worldObjectInt;
+        public GlobalTargetInfo(PlanetTile tile) { tileInt = tile; cellInt = IntVec3.Invalid; mapInt = null; worldObjectInt = null; }
+        public GlobalTargetInfo(IntVec3 cell, Map map) { tileInt = map?.Tile ?? PlanetTile.Invalid; cellInt = cell; mapInt = map; worldObjectInt = null; }
+        public GlobalTargetInfo(WorldObject worldObject) { tileInt = worldObject?.Tile ?? PlanetTile.Invalid; cellInt = IntVec3.Invalid; mapInt = null; worldObjectInt = worldObject; }
+        public PlanetTile Tile => worldObjectInt?.Tile ?? mapInt?.Tile ?? tileInt;
+        public IntVec3 Cell => cellInt;
+        public Map Map => mapInt;
+        public WorldObject WorldObject => worldObjectInt;
+        public bool IsValid => Tile.Valid;
+    }
+
+    public class WorldObject { public PlanetTile Tile = PlanetTile.Invalid; }
     public class MapParent : WorldObject
     {
+        public Map Map;
+        public bool HasMap => Map != null;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool ShouldRemoveMapNow(out bool alsoRemoveWorldObject)
         {

@@ -57,12 +57,28 @@ namespace SmashTools
         public static Vector3 PointFromAngle(Vector3 center, float radius, float angle)
             => center + new Vector3(Mathf.Sin(angle * Mathf.Deg2Rad), 0f, Mathf.Cos(angle * Mathf.Deg2Rad)) * radius;
     }
+    public static class Ext_Selection
+    {
+        /// <summary>Fills the four bracket corners of a size rect about center, turned clockwise by angle, pushed out for a short time after selection.</summary>
+        public static void CalculateSelectionBracketPositionsWorldForMultiCellPawns(this Vector3[] brackets, Thing thing, Vector3 center, Vector2 size,
+            Dictionary<object, float> selectTimes, Vector2 textureSize, float angle = 0f, float jumpDistanceFactor = 1f)
+        {
+            float jump = 0f;
+            if (selectTimes != null && selectTimes.TryGetValue(thing, out float selectTime))
+                jump = Mathf.Max(0f, 0.07f - (Time.realtimeSinceStartup - selectTime) * 0.5f) * jumpDistanceFactor;
+            float halfX = (size.x + textureSize.x * 0.5f) / 2f + jump, halfZ = (size.y + textureSize.y * 0.5f) / 2f + jump;
+            Vector3[] corners = { new Vector3(-halfX, 0f, halfZ), new Vector3(halfX, 0f, halfZ), new Vector3(halfX, 0f, -halfZ), new Vector3(-halfX, 0f, -halfZ) };
+            for (int i = 0; i < brackets.Length && i < 4; i++)
+                brackets[i] = center + corners[i].RotatedBy(angle);
+        }
+    }
     public enum RotationDirection { None, Clockwise, Counterclockwise }
     public abstract class BaseTargeter
     {
         protected VehiclePawn vehicle;
         public virtual bool IsTargeting => vehicle != null;
         public virtual void PostInit() { }
+        protected virtual void OnStart() { }
         public virtual void ProcessInputEvents() { }
         public virtual void StopTargeting() { vehicle = null; }
         public virtual void TargeterOnGUI() { }
@@ -89,8 +105,20 @@ namespace SmashTools
 
 namespace SmashTools.Targeting
 {
-    public struct TargetData<T> { }
-    public struct TargetValidation { }
+    public struct TargetData<T>
+    {
+        public List<T> targets;
+        public TargetData(List<T> targets) { this.targets = targets; }
+    }
+
+    public struct TargetValidation
+    {
+        public bool valid;
+        public string tooltip;
+        public static TargetValidation Success => new TargetValidation { valid = true };
+        public static TargetValidation Failed => new TargetValidation { valid = false };
+        public TargetValidation WithTooltip(string tooltip) { this.tooltip = tooltip; return this; }
+    }
 }
 
 namespace SmashTools.Rendering

@@ -45,7 +45,8 @@ namespace Vehicles
         public void StopSustainerOnVehicle(VehicleSustainerEventEntry<VehicleEventDef> entry) { }
         public void Comps_PostDraw() { }
 
-        public virtual DamageWorker.DamageResult TakeDamage(DamageInfo dinfo, IntVec2 cell) => new DamageWorker.DamageResult();
+        public override DamageWorker.DamageResult TakeDamage(DamageInfo dinfo) => TakeDamage(dinfo, IntVec2.Zero);
+        public virtual DamageWorker.DamageResult TakeDamage(DamageInfo dinfo, IntVec2 cell) => base.TakeDamage(dinfo);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TryTakeDamage(DamageInfo dinfo, IntVec3 cell) => TakeDamage(dinfo, new IntVec2(cell.x - Position.x, cell.z - Position.z));
@@ -86,6 +87,9 @@ namespace Vehicles
     public class CompVehicleLauncher : VehicleComp
     {
         public bool inFlight;
+        public LaunchProtocol launchProtocol = new LaunchProtocol();
+        public float flightSpeed = 1f;
+        public float FlightSpeed => flightSpeed;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanLaunchWithCargoCapacity(ref string disableReason) => true;
@@ -126,7 +130,8 @@ namespace Vehicles
     public class VehicleRoleHandler
     {
         public VehicleRole role = new VehicleRole();
-        public ThingOwner thingOwner = new ThingOwner();
+        public ThingOwner thingOwner;
+        public VehicleRoleHandler() { thingOwner = new ThingOwner { owner = this }; }
         public bool AreSlotsAvailable => thingOwner.Count < role.Slots;
         public bool RoleFulfilled => thingOwner.Count >= role.SlotsToOperate;
         public bool CanOperateRole(Pawn pawn) => pawn != null && !pawn.Dead && !pawn.Downed;
@@ -438,6 +443,20 @@ namespace Vehicles
         public void BeginTargeting(VehiclePawn vehicle, Action<LocalTargetInfo, Rot4> action) { this.vehicle = vehicle; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public void BeginTargetingAndFocusMap(VehiclePawn vehicle, Map map, Action<LocalTargetInfo, Rot4> action, Func<LocalTargetInfo, bool> targetValidator = null,
+            Action actionWhenFinished = null, Texture2D mouseAttachment = null, bool allowRotating = false, bool forcedTargeting = false)
+        {
+            this.vehicle = vehicle;
+        }
+
+        public static Color GhostDrawerColor(PositionState state) => state switch
+        {
+            PositionState.Valid => Color.white,
+            PositionState.Occupied => new Color(1f, 0.5f, 0f),
+            _ => new Color(1f, 0f, 0f),
+        };
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void StopTargeting() { vehicle = null; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -455,6 +474,16 @@ namespace Vehicles
 
     public class LaunchProtocol
     {
+        public enum LaunchType { Ceremonial, Instant }
+        public Map map;
+        public IntVec3 position;
+        public Rot4 rotation;
+        public LaunchType? ordered;
+        public bool CanLaunchNow = true;
+        public string FailLaunchMessage;
+        public void Prepare(Map map, IntVec3 position, Rot4 rotation) { this.map = map; this.position = position; this.rotation = rotation; }
+        public void OrderProtocol(LaunchType launchType) => ordered = launchType;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected virtual void StartTargetingLocalMap(VehiclePawn vehicle, TargetData<GlobalTargetInfo> targetData, MapParent mapParent, LocalTargetInfo landingCell, Rot4 rot) { }
     }
@@ -503,6 +532,17 @@ namespace Vehicles
         public List<VehicleSustainerEventEntry<VehicleEventDef>> soundSustainersOnEvent;
     }
 
+    public class MoteCannonPlume : MoteThrown
+    {
+        public int cyclesLeft;
+        public int animationType;
+    }
+
+    public static class Ext_Pawn
+    {
+        public static bool InVehicle(this Pawn pawn) => pawn?.holdingOwner?.owner is VehicleRoleHandler;
+    }
+
     public static class Ext_Thing
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -540,8 +580,55 @@ namespace Vehicles.World
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool Arrived(GlobalTargetInfo target) => true;
     }
-    public class AerialVehicleInFlight : WorldObject { }
-    public struct FlightNode { }
+    public class AerialVehicleInFlight : WorldObject
+    {
+        public VehiclePawn vehicle;
+        public List<FlightNode> flightPath = new List<FlightNode>();
+        public IArrivalAction arrivalAction;
+        public VehiclePawn Vehicle => vehicle;
+
+        public static AerialVehicleInFlight Create(VehiclePawn vehicle, PlanetTile tile)
+        {
+            var aerialVehicle = new AerialVehicleInFlight { vehicle = vehicle, Tile = tile };
+            vehicle.aerialVehicle = aerialVehicle;
+            Find.World?.GetComponent<VehicleWorldObjectsHolder>()?.AerialVehicles.Add(aerialVehicle);
+            return aerialVehicle;
+        }
+
+        public void OrderFlyToTiles(List<FlightNode> flightPath, IArrivalAction arrivalAction)
+        {
+            this.flightPath = flightPath;
+            this.arrivalAction = arrivalAction;
+        }
+
+        public void ClearAndDestroy()
+        {
+            Find.World?.GetComponent<VehicleWorldObjectsHolder>()?.AerialVehicles.Remove(this);
+            if (vehicle?.aerialVehicle == this) vehicle.aerialVehicle = null;
+        }
+
+        /// <summary>Caravans are not modelled by the stand-in: the flight just ends.</summary>
+        public void SwitchToCaravan() => ClearAndDestroy();
+    }
+
+    public struct FlightNode
+    {
+        public GlobalTargetInfo target;
+        public FlightNode(GlobalTargetInfo target) { this.target = target; }
+        public PlanetTile Tile => target.Tile;
+    }
+
+    public class VehicleWorldObjectsHolder : WorldComponent
+    {
+        public List<AerialVehicleInFlight> AerialVehicles = new List<AerialVehicleInFlight>();
+        public VehicleWorldObjectsHolder(RimWorld.Planet.World world) : base(world) { }
+    }
+
+    public static class AerialVehicleLaunchHelper
+    {
+        public static AerialVehicleInFlight GetOrMakeAerialVehicle(VehiclePawn vehicle)
+            => vehicle.GetAerialVehicle() ?? AerialVehicleInFlight.Create(vehicle, vehicle.Map?.Tile ?? PlanetTile.Invalid);
+    }
 }
 
 namespace Vehicles.Rendering

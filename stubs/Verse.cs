@@ -86,9 +86,13 @@ namespace Verse
     public class JobDef : Def { public Type driverClass; public string reportString; public bool casualInterruptible = true; }
     public class SoundDef : Def { }
     public class FleckDef : Def { }
-    public class EffecterDef : Def { public Effecter Spawn() => new Effecter(this); }
+    public class EffecterDef : Def
+    {
+        public Effecter Spawn() => new Effecter(this);
+        public Effecter Spawn(IntVec3 target, Map map, Vector3 offset, float scale = 1f) => new Effecter(this) { offset = offset, scale = scale };
+    }
     public class DamageDef : Def { }
-    public class RoofDef : Def { public bool isThickRoof; }
+    public class RoofDef : Def { public bool isThickRoof; public bool isNatural; }
 
     public class GraphicData
     {
@@ -208,6 +212,9 @@ namespace Verse
             return r;
         }
         public static CellRect CenteredOn(IntVec3 center, int radius) => new CellRect(center.x - radius, center.z - radius, radius * 2 + 1, radius * 2 + 1);
+        public static CellRect CenteredOn(IntVec3 center, int width, int height) => new CellRect(center.x - width / 2, center.z - height / 2, width, height);
+        public static CellRect Empty => new CellRect(0, 0, 0, 0);
+        public IEnumerator<IntVec3> GetEnumerator() => Cells.GetEnumerator();
         public IEnumerable<IntVec3> Cells
         {
             get
@@ -296,6 +303,12 @@ namespace Verse
         public string LabelShortCap => LabelShort;
         public int HitPoints = 100;
         public virtual Graphic Graphic => def?.graphic;
+        public virtual DamageWorker.DamageResult TakeDamage(DamageInfo dinfo)
+        {
+            HitPoints -= (int)dinfo.Amount;
+            if (HitPoints <= 0 && !destroyed) Destroy(DestroyMode.KillFinalize);
+            return new DamageWorker.DamageResult { totalDamageDealt = dinfo.Amount };
+        }
         public virtual void SpawnSetup(Map map, bool respawningAfterLoad) { mapInt = map; }
         public virtual void DeSpawn(DestroyMode mode = DestroyMode.Vanish) { mapInt = null; }
         public virtual void Destroy(DestroyMode mode = DestroyMode.Vanish)
@@ -317,7 +330,7 @@ namespace Verse
         public override string ToString() => LabelShort ?? GetType().Name;
     }
 
-    public class ThingOwner : List<Thing> { }
+    public class ThingOwner : List<Thing> { public object owner; }
     public class ThingComp { public ThingWithComps parent; }
     public class ThingWithComps : Thing
     {
@@ -343,14 +356,14 @@ namespace Verse
             StartJob(job, JobCondition.InterruptForced);
             return true;
         }
-        public void StartJob(Job newJob, JobCondition lastJobEndCondition = JobCondition.None, object jobGiver = null, bool resumeCurJobAfterwards = false, bool cancelBusyStances = true)
+        public void StartJob(Job newJob, JobCondition lastJobEndCondition = JobCondition.None, object jobGiver = null, bool resumeCurJobAfterwards = false, bool cancelBusyStances = true, JobTag? tag = null)
         {
             curJob = newJob;
         }
         public void EndCurrentJob(JobCondition condition, bool startNewJob = true, bool canReturnToPool = true) { curJob = null; }
     }
 
-    public class Pawn : ThingWithComps
+    public class Pawn : ThingWithComps, IAttackTargetSearcher
     {
         public Faction factionInt;
         public Pawn_JobTracker jobs;
@@ -361,6 +374,8 @@ namespace Verse
         public bool InMentalState;
         public bool IsColonyMech;
         public Pawn() { jobs = new Pawn_JobTracker(this); }
+        Thing IAttackTargetSearcher.Thing => this;
+        public virtual Verb CurrentEffectiveVerb => null;
         public Faction Faction => factionInt;
         public bool IsColonist => factionInt == Faction.OfPlayer && RaceProps.Humanlike;
         public bool IsFreeColonist => IsColonist;
@@ -410,7 +425,13 @@ namespace Verse
     public class PathGrid { public void RecalculatePerceivedPathCostAt(IntVec3 c) { } }
     public class MapDrawer { public void MapMeshDirty(IntVec3 loc, MapMeshFlagDef flags, bool regenAdjacentCells) { } }
     public class BiomeDef : Def { public bool disableShadows; }
-    public class TerrainDef : BuildableDef { public Traversability passability; }
+    public class TerrainDef : BuildableDef
+    {
+        public Traversability passability;
+        public bool exposesToVacuum;
+        public List<string> tags;
+        public bool HasTag(string tag) => tags != null && tags.Contains(tag);
+    }
     public class MapMeshFlagDef : Def { }
     public enum Traversability { Standable, PassThroughOnly, Impassable }
     public enum FillCategory { None, Partial, Full }
@@ -422,6 +443,7 @@ namespace Verse
         public PlanetTile Tile;
         public BiomeDef Biome;
         public RoofGrid roofGrid = new RoofGrid();
+        public FogGrid fogGrid = new FogGrid();
         public TerrainGrid terrainGrid = new TerrainGrid();
         public ThingGrid thingGrid = new ThingGrid();
         public MapPawns mapPawns = new MapPawns();
@@ -453,9 +475,18 @@ namespace Verse
         public virtual void LoadedGame() { }
         public virtual void StartedNewGame() { }
     }
-    public class Gizmo { }
+    public class Gizmo
+    {
+        public bool disabled;
+        public string disabledReason;
+        public float Order;
+        public void Disable(string reason = null) { disabled = true; disabledReason = reason; }
+    }
     public class Command : Gizmo
     {
+        public Texture2D icon;
+        public string defaultLabel;
+        public string defaultDesc;
         public virtual void ProcessInput(Event ev) { }
         public virtual void GizmoUpdateOnMouseover() { }
     }
@@ -464,14 +495,35 @@ namespace Verse
         public Action action;
         public override void ProcessInput(Event ev) { base.ProcessInput(ev); action?.Invoke(); }
     }
-    public class FloatMenuOption { }
-    public class Effecter { public EffecterDef def; public Effecter(EffecterDef def) { this.def = def; } }
+    public class FloatMenuOption
+    {
+        public string Label;
+        public Action action;
+        public FloatMenuOption(string label, Action action) { Label = label; this.action = action; }
+    }
+    public class Effecter
+    {
+        public EffecterDef def;
+        public Vector3 offset;
+        public float scale = 1f;
+        public int ticksActive;
+        public bool cleanedUp;
+        public TargetInfo lastA;
+        public Effecter(EffecterDef def) { this.def = def; }
+        public void EffectTick(TargetInfo A, TargetInfo B) { lastA = A; ticksActive++; }
+        public void Cleanup() => cleanedUp = true;
+    }
     public class DamageWorker
     {
         public class DamageResult { public float totalDamageDealt; }
     }
+    public class VerbProperties { public bool IsMeleeAttack; }
     public class Verb
     {
+        public Thing caster;
+        public VerbProperties verbProps;
+        public Thing Caster => caster;
+        public virtual bool IsMeleeAttack => verbProps?.IsMeleeAttack == true;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool CanHitTargetFrom(IntVec3 root, LocalTargetInfo targ) => true;
     }
@@ -486,6 +538,21 @@ namespace Verse
         public static bool Standable(this IntVec3 c, Map map) => c.InBounds(map);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool Walkable(this IntVec3 c, Map map) => c.InBounds(map);
+        public static bool InBounds(IntVec3 c, Map map) => c.InBounds(map);
+    }
+
+    public static class GridsUtility
+    {
+        public static bool Fogged(this IntVec3 c, Map map) => map.fogGrid.IsFogged(c);
+        public static TerrainDef GetTerrain(this IntVec3 c, Map map) => map.terrainGrid.TerrainAt(c);
+        public static RoofDef GetRoof(this IntVec3 c, Map map) => map.roofGrid.RoofAt(c);
+        public static List<Thing> GetThingList(this IntVec3 c, Map map) => map.thingGrid.ThingsListAt(c);
+    }
+
+    public class FogGrid
+    {
+        public HashSet<IntVec3> foggedCells = new HashSet<IntVec3>();
+        public bool IsFogged(IntVec3 c) => foggedCells.Contains(c);
     }
 
     [Flags] public enum ProjectileHitFlags { None = 0, IntendedTarget = 1, NonTargetPawns = 2, NonTargetWorld = 4, All = 7 }

@@ -100,6 +100,7 @@ namespace Verse
 
     public static class GenAdj
     {
+        public static CellRect OccupiedRect(this Thing t) => OccupiedRect(t.Position, t.Rotation, t.def.Size);
         public static CellRect OccupiedRect(IntVec3 center, Rot4 rot, IntVec2 size)
         {
             IntVec2 s = rot.IsHorizontal ? new IntVec2(size.z, size.x) : size;
