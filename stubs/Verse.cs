@@ -424,7 +424,7 @@ namespace Verse
     public class SkyManager { public float CurSkyGlow = 1f; }
     public class PathGrid { public void RecalculatePerceivedPathCostAt(IntVec3 c) { } }
     public class MapDrawer { public void MapMeshDirty(IntVec3 loc, MapMeshFlagDef flags, bool regenAdjacentCells) { } }
-    public class BiomeDef : Def { public bool disableShadows; }
+    public class BiomeDef : Def { public bool disableShadows; public bool inVacuum; }
     public class TerrainDef : BuildableDef
     {
         public Traversability passability;

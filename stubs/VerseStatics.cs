@@ -206,6 +206,7 @@ namespace Verse
         public static CameraDriver CameraDriver = new CameraDriver();
         public static Selector Selector = new Selector();
         public static World World;
+        public static WorldGrid WorldGrid = new WorldGrid();
         public static List<Map> Maps => Current.Game?.Maps ?? new List<Map>();
         public static Map CurrentMap => Current.Game?.CurrentMap;
     }
@@ -369,6 +370,20 @@ namespace RimWorld.Planet
     {
         public List<WorldComponent> components = new List<WorldComponent>();
         public T GetComponent<T>() where T : WorldComponent => components.OfType<T>().FirstOrDefault();
+    }
+
+    /// <summary>Tiles on a sphere in rows of latitude from the south pole, y toward the north pole.</summary>
+    public class WorldGrid
+    {
+        public int rows = 30, columns = 60;
+        public float radius = 100f;
+        public int TilesCount => rows * columns;
+        public Vector3 GetTileCenter(PlanetTile tile)
+        {
+            float lat = (-90f + (tile.tileId / columns + 0.5f) * 180f / rows) * Mathf.Deg2Rad;
+            float lon = ((tile.tileId % columns + 0.5f) * 360f / columns) * Mathf.Deg2Rad;
+            return new Vector3(Mathf.Cos(lat) * Mathf.Sin(lon), Mathf.Sin(lat), Mathf.Cos(lat) * Mathf.Cos(lon)) * radius;
+        }
     }
 
     public class WorldComponent
