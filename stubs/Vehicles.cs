@@ -521,6 +521,14 @@ namespace Vehicles
         public virtual void VehicleArrived(VehiclePawn vehicle, Map map) { }
     }
 
+    /// <summary>The framework's placement rule for a vehicle being set down on a map.</summary>
+    public static class Patch_Construction
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool CanPlaceVehicle(VehiclePawn vehicle, Map map, ref Rot4 rot, ref IntVec3 loc)
+            => vehicle.VehicleRect(loc, rot).InBounds(map);
+    }
+
     public static class GenGridVehicles
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
