@@ -59,7 +59,9 @@ namespace Verse
 
     public static class Translator
     {
-        public static TaggedString Translate(this string key, params NamedArgument[] args) => new TaggedString(key);
+        /// <summary>The Keyed text with its arguments filled in; an unknown key comes back as itself.</summary>
+        public static TaggedString Translate(this string key, params NamedArgument[] args)
+            => new TaggedString(LanguageDatabase.Keyed.TryGetValue(key, out string text) ? LanguageDatabase.Format(text, args) : key);
     }
 
     public static class GenText
@@ -237,6 +239,30 @@ namespace Verse
     public static class DefOfHelper
     {
         public static void EnsureInitializedInCtor(Type defOf) { }
+
+        /// <summary>
+        /// Sets each def field of every [DefOf] class to the loaded def of that name. The host's own
+        /// classes get a plain def in place of the game's data; a mod's missing def is an error.
+        /// </summary>
+        public static void RebindAllDefOfs()
+        {
+            foreach (Type defOf in GenTypes.AllTypes.Where(t => t.IsDefined(typeof(DefOf), false)))
+            {
+                foreach (System.Reflection.FieldInfo field in defOf.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+                {
+                    if (!typeof(Def).IsAssignableFrom(field.FieldType)) continue;
+                    Def def = DirectXmlLoader.FindDef(field.FieldType, field.Name);
+                    if (def == null && defOf.Assembly == typeof(Def).Assembly)
+                    {
+                        def = (Def)Activator.CreateInstance(field.FieldType);
+                        def.defName = field.Name;
+                        def.label = field.Name.ToLowerInvariant();
+                    }
+                    if (def == null) Log.Error($"Failed to find {field.FieldType.Name} named {field.Name} for {defOf.Name}");
+                    else field.SetValue(null, def);
+                }
+            }
+        }
     }
 
     public static class DefDatabase<T> where T : Def
@@ -249,7 +275,24 @@ namespace Verse
 
     public static class ContentFinder<T> where T : class
     {
-        public static T Get(string itemPath, bool reportFailure = true) => null;
+        private static readonly Dictionary<string, T> cache = new Dictionary<string, T>();
+
+        /// <summary>Reads a texture from the mod's Textures folder: itemPath plus .png, its size from the PNG header.</summary>
+        public static T Get(string itemPath, bool reportFailure = true)
+        {
+            if (cache.TryGetValue(itemPath, out T found)) return found;
+            string file = PlayDataLoader.ModRootDir == null ? null : System.IO.Path.Combine(PlayDataLoader.ModRootDir, "Textures", itemPath + ".png");
+            if (typeof(T) != typeof(Texture2D) || file == null || !System.IO.File.Exists(file))
+            {
+                if (reportFailure) Log.Error($"Could not load {typeof(T).Name} at '{itemPath}'");
+                return null;
+            }
+            byte[] header = new byte[24];
+            using (var stream = System.IO.File.OpenRead(file)) stream.ReadExactly(header);
+            int width = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(16));
+            int height = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(20));
+            return cache[itemPath] = new Texture2D(width, height) { name = itemPath } as T;
+        }
     }
 
     public static class ShaderDatabase { public static readonly Shader Transparent = new Shader(); public static readonly Shader Cutout = new Shader(); }
