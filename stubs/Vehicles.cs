@@ -34,6 +34,37 @@ namespace Vehicles
         public AerialVehicleInFlight aerialVehicle;
 
         public VehicleDef VehicleDef => def as VehicleDef;
+
+        public VehiclePawn() { ignition = new VehicleIgnitionController(this); }
+
+        /// <summary>One handler for each role the def lists, and the framework's comps found among the def's comps.</summary>
+        public override void PostMake()
+        {
+            base.PostMake();
+            handlers = (VehicleDef?.properties.roles ?? new List<VehicleRole>()).Select(role => new VehicleRoleHandler(role)).ToList();
+        }
+
+        public override void InitializeComps()
+        {
+            base.InitializeComps();
+            CompVehicleLauncher = GetComp<CompVehicleLauncher>();
+            CompFueledTravel = GetComp<CompFueledTravel>();
+            CompVehicleTurrets = GetComp<CompVehicleTurrets>();
+        }
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            ignition.ExposeData();
+            Scribe_Collections.Look(ref handlers, "handlers", LookMode.Deep);
+            Scribe_Values.Look(ref FullRotation, "fullRotation");
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                handlers ??= new List<VehicleRoleHandler>();
+                foreach (VehicleRoleHandler handler in handlers)
+                    handler.role = VehicleDef?.properties.roles.FirstOrDefault(r => r.key == handler.role.key) ?? handler.role;
+            }
+        }
         public Graphic_Vehicle VehicleGraphic => VehicleDef?.graphic as Graphic_Vehicle ?? new Graphic_Vehicle();
         public List<Pawn> AllPawnsAboard => handlers.SelectMany(h => h.thingOwner.OfType<Pawn>()).ToList();
         public bool HasEnoughOperators => handlers.All(h => h.RoleFulfilled);
@@ -61,35 +92,59 @@ namespace Vehicles
         public bool TryAddPawn(Pawn pawn) => TryAddPawn(pawn, null);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool TryAddPawn(Pawn pawn, VehicleRoleHandler handler) => false;
+        public bool TryAddPawn(Pawn pawn, VehicleRoleHandler handler)
+        {
+            handler ??= handlers.FirstOrDefault(h => h.AreSlotsAvailable);
+            if (handler == null || !handler.AreSlotsAvailable) return false;
+            if (pawn.Spawned) pawn.DeSpawn();
+            handler.thingOwner.Add(pawn);
+            pawn.holdingOwner = handler.thingOwner;
+            return true;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int AddOrTransfer(Thing thing, int count) => 0;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DisembarkPawn(Pawn pawn) { }
+        public void DisembarkPawn(Pawn pawn)
+        {
+            if (!(pawn.holdingOwner?.owner is VehicleRoleHandler handler) || !handlers.Contains(handler)) return;
+            handler.thingOwner.Remove(pawn);
+            pawn.holdingOwner = null;
+            if (Spawned) GenSpawn.Spawn(pawn, this.OccupiedRect().ExpandedBy(1).Cells.FirstOrDefault(c => c.InBounds(Map) && !this.OccupiedRect().Contains(c)), Map);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DisembarkAll() { }
+        public void DisembarkAll() { foreach (Pawn pawn in AllPawnsAboard) DisembarkPawn(pawn); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DisembarkAllFromInventory() { }
     }
 
-    public class VehicleComp
+    public class VehicleComp : ThingComp
     {
-        public VehiclePawn Vehicle;
+        public VehiclePawn Vehicle => parent as VehiclePawn;
         public virtual AcceptanceReport CanMove(FloatMenuContext context) => true;
     }
 
     public class VehicleCompProperties : CompProperties { }
+    public class CompProperties_FueledTravel : VehicleCompProperties
+    {
+        public float fuelCapacity = 100f;
+        public CompProperties_FueledTravel() { compClass = typeof(CompFueledTravel); }
+    }
+    public class CompProperties_VehicleLauncher : VehicleCompProperties
+    {
+        public float flightSpeed = 1f;
+        public CompProperties_VehicleLauncher() { compClass = typeof(CompVehicleLauncher); }
+    }
 
     public class CompVehicleLauncher : VehicleComp
     {
         public bool inFlight;
         public LaunchProtocol launchProtocol = new LaunchProtocol();
-        public float flightSpeed = 1f;
-        public float FlightSpeed => flightSpeed;
+        public float FlightSpeed => (props as CompProperties_VehicleLauncher)?.flightSpeed ?? 1f;
+        public override void PostExposeData() => Scribe_Values.Look(ref inFlight, "inFlight");
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanLaunchWithCargoCapacity(ref string disableReason) => true;
@@ -112,6 +167,7 @@ namespace Vehicles
             [MethodImpl(MethodImplOptions.NoInlining)]
             set => drafted = value;
         }
+        public void ExposeData() => Scribe_Values.Look(ref drafted, "drafted");
     }
 
     [Flags] public enum HandlingTypeFlags { None = 0, Movement = 1, Turret = 2 }
@@ -127,11 +183,26 @@ namespace Vehicles
         public List<string> TurretIds = new List<string>();
     }
 
-    public class VehicleRoleHandler
+    public class VehicleRoleHandler : IExposable
     {
         public VehicleRole role = new VehicleRole();
         public ThingOwner thingOwner;
         public VehicleRoleHandler() { thingOwner = new ThingOwner { owner = this }; }
+        public VehicleRoleHandler(VehicleRole role) : this() { this.role = role; }
+
+        /// <summary>Saves the role's key and the pawns in it; the owner finds the role again by key.</summary>
+        public void ExposeData()
+        {
+            string key = role?.key;
+            Scribe_Values.Look(ref key, "role");
+            List<Thing> pawns = thingOwner.ToList();
+            Scribe_Collections.Look(ref pawns, "pawns", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                role = new VehicleRole { key = key };
+                foreach (Thing pawn in pawns ?? new List<Thing>()) { thingOwner.Add(pawn); pawn.holdingOwner = thingOwner; }
+            }
+        }
         public bool AreSlotsAvailable => thingOwner.Count < role.Slots;
         public bool RoleFulfilled => thingOwner.Count >= role.SlotsToOperate;
         public bool CanOperateRole(Pawn pawn) => pawn != null && !pawn.Dead && !pawn.Downed;
@@ -164,8 +235,11 @@ namespace Vehicles
     public class CompFueledTravel : VehicleComp
     {
         public float Fuel;
+        public float FuelCapacity => (props as CompProperties_FueledTravel)?.fuelCapacity ?? 100f;
         public bool EmptyTank => Fuel <= 0f;
         public void ConsumeFuel(float amount) => Fuel = Math.Max(0f, Fuel - amount);
+        public void Refuel(float amount) => Fuel = Math.Min(FuelCapacity, Fuel + amount);
+        public override void PostExposeData() => Scribe_Values.Look(ref Fuel, "fuel");
     }
 
     public class CompVehicleTurrets : VehicleComp
@@ -535,8 +609,11 @@ namespace Vehicles
         public static bool Standable(this IntVec3 cell, VehicleDef vehicleDef, Map map) => cell.InBounds(map);
     }
 
+    public class VehicleProperties { public List<VehicleRole> roles = new List<VehicleRole>(); }
+
     public class VehicleDef : ThingDef
     {
+        public VehicleProperties properties = new VehicleProperties();
         public List<VehicleSustainerEventEntry<VehicleEventDef>> soundSustainersOnEvent;
     }
 

@@ -309,8 +309,18 @@ namespace Verse
             if (HitPoints <= 0 && !destroyed) Destroy(DestroyMode.KillFinalize);
             return new DamageWorker.DamageResult { totalDamageDealt = dinfo.Amount };
         }
-        public virtual void SpawnSetup(Map map, bool respawningAfterLoad) { mapInt = map; }
-        public virtual void DeSpawn(DestroyMode mode = DestroyMode.Vanish) { mapInt = null; }
+        public virtual void SpawnSetup(Map map, bool respawningAfterLoad)
+        {
+            mapInt = map;
+            map.listerThings.Add(this);
+            if (this is Pawn pawn) map.mapPawns.AllPawnsSpawned.Add(pawn);
+        }
+        public virtual void DeSpawn(DestroyMode mode = DestroyMode.Vanish)
+        {
+            mapInt.listerThings.Remove(this);
+            if (this is Pawn pawn) mapInt.mapPawns.AllPawnsSpawned.Remove(pawn);
+            mapInt = null;
+        }
         public virtual void Destroy(DestroyMode mode = DestroyMode.Vanish)
         {
             if (Spawned) DeSpawn(mode);
@@ -318,7 +328,15 @@ namespace Verse
         }
         protected virtual void Tick() { }
         public void DoTick() => Tick();
-        public virtual void ExposeData() { }
+        public virtual void PostMake() { }
+        public virtual void ExposeData()
+        {
+            Scribe_Defs.Look(ref def, "def");
+            Scribe_Values.Look(ref thingIDNumber, "id");
+            Scribe_Values.Look(ref Position, "pos", IntVec3.Invalid);
+            Scribe_Values.Look(ref Rotation, "rot");
+            Scribe_Values.Look(ref HitPoints, "health", 100);
+        }
         public virtual IEnumerable<Gizmo> GetGizmos() { yield break; }
         public virtual string GetInspectString() => string.Empty;
         public virtual IEnumerable<FloatMenuOption> GetFloatMenuOptions(Pawn selPawn) { yield break; }
@@ -331,10 +349,42 @@ namespace Verse
     }
 
     public class ThingOwner : List<Thing> { public object owner; }
-    public class ThingComp { public ThingWithComps parent; }
+    public class ThingComp
+    {
+        public ThingWithComps parent;
+        public CompProperties props;
+        public virtual void Initialize(CompProperties props) => this.props = props;
+        public virtual void CompTick() { }
+        public virtual void PostExposeData() { }
+    }
     public class ThingWithComps : Thing
     {
         public List<ThingComp> AllComps = new List<ThingComp>();
+        public T GetComp<T>() where T : ThingComp => AllComps.OfType<T>().FirstOrDefault();
+        /// <summary>One comp of each def's compClass, as the def lists them.</summary>
+        public virtual void InitializeComps()
+        {
+            AllComps.Clear();
+            foreach (CompProperties props in def?.comps ?? new List<CompProperties>())
+            {
+                if (props.compClass == null) continue;
+                var comp = (ThingComp)Activator.CreateInstance(props.compClass);
+                comp.parent = this;
+                AllComps.Add(comp);
+                comp.Initialize(props);
+            }
+        }
+        public override void PostMake() { base.PostMake(); InitializeComps(); }
+        protected override void Tick()
+        {
+            foreach (ThingComp comp in AllComps.ToList()) comp.CompTick();
+        }
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            if (Scribe.mode == LoadSaveMode.LoadingVars) InitializeComps();
+            foreach (ThingComp comp in AllComps) comp.PostExposeData();
+        }
         public bool TryAddComp(ThingComp comp)
         {
             comp.parent = this;
@@ -350,17 +400,32 @@ namespace Verse
     {
         public Pawn pawn;
         public Job curJob;
+        public JobDriver curDriver;
         public Pawn_JobTracker(Pawn pawn) { this.pawn = pawn; }
         public bool TryTakeOrderedJob(Job job, JobTag tag = JobTag.Misc, bool requestQueueing = false)
         {
-            StartJob(job, JobCondition.InterruptForced);
-            return true;
+            StartJob(job, JobCondition.InterruptForced, tag: tag);
+            return curJob == job;
         }
+        /// <summary>Ends the current job, then makes the job's driver; it starts only if its reservations succeed.</summary>
         public void StartJob(Job newJob, JobCondition lastJobEndCondition = JobCondition.None, object jobGiver = null, bool resumeCurJobAfterwards = false, bool cancelBusyStances = true, JobTag? tag = null)
         {
+            if (curJob != null) EndCurrentJob(lastJobEndCondition, false);
+            JobDriver driver = newJob.MakeDriver(pawn);
+            if (!driver.TryMakePreToilReservations(true)) return;
             curJob = newJob;
+            curDriver = driver;
+            driver.SetupToils();
+            driver.StartNextToil();
         }
-        public void EndCurrentJob(JobCondition condition, bool startNewJob = true, bool canReturnToPool = true) { curJob = null; }
+        public void EndCurrentJob(JobCondition condition, bool startNewJob = true, bool canReturnToPool = true)
+        {
+            JobDriver driver = curDriver;
+            curJob = null;
+            curDriver = null;
+            driver?.Cleanup(condition);
+        }
+        public void JobTrackerTick() => curDriver?.DriverTick();
     }
 
     public class Pawn : ThingWithComps, IAttackTargetSearcher
@@ -374,6 +439,18 @@ namespace Verse
         public bool InMentalState;
         public bool IsColonyMech;
         public Pawn() { jobs = new Pawn_JobTracker(this); }
+        protected override void Tick()
+        {
+            base.Tick();
+            jobs?.JobTrackerTick();
+        }
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            bool ofPlayer = factionInt == Faction.OfPlayer;
+            Scribe_Values.Look(ref ofPlayer, "ofPlayer");
+            if (Scribe.mode == LoadSaveMode.LoadingVars) factionInt = ofPlayer ? Faction.OfPlayer : null;
+        }
         Thing IAttackTargetSearcher.Thing => this;
         public virtual Verb CurrentEffectiveVerb => null;
         public Faction Faction => factionInt;
@@ -405,14 +482,19 @@ namespace Verse
         public void SetTerrain(IntVec3 c, TerrainDef def) => terrain[c] = def;
     }
 
+    /// <summary>The spawned things whose footprint covers a cell.</summary>
     public class ThingGrid
     {
-        private readonly Dictionary<IntVec3, List<Thing>> things = new Dictionary<IntVec3, List<Thing>>();
-        public List<Thing> ThingsListAt(IntVec3 c)
-        {
-            if (!things.TryGetValue(c, out List<Thing> list)) things[c] = list = new List<Thing>();
-            return list;
-        }
+        private readonly Map map;
+        public ThingGrid(Map map) { this.map = map; }
+        public List<Thing> ThingsListAt(IntVec3 c) => map.listerThings.AllThings.Where(t => t.OccupiedRect().Contains(c)).ToList();
+    }
+
+    public class ListerThings
+    {
+        public List<Thing> AllThings = new List<Thing>();
+        public void Add(Thing t) { if (!AllThings.Contains(t)) AllThings.Add(t); }
+        public void Remove(Thing t) => AllThings.Remove(t);
     }
 
     public class MapPawns
@@ -436,8 +518,30 @@ namespace Verse
     public enum Traversability { Standable, PassThroughOnly, Impassable }
     public enum FillCategory { None, Partial, Full }
 
-    public class Map
+    public class Map : IExposable
     {
+        private List<Thing> loadedThings;
+
+        /// <summary>The spawned things are saved whole; after loading they are spawned again, as respawned after load.</summary>
+        public void ExposeData()
+        {
+            Scribe_Values.Look(ref uniqueID, "uniqueID");
+            Scribe_Values.Look(ref Size, "size");
+            Scribe_Values.Look(ref Tile, "tile");
+            if (Scribe.mode == LoadSaveMode.Saving) loadedThings = listerThings.AllThings.ToList();
+            Scribe_Collections.Look(ref loadedThings, "things", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                Biome = new BiomeDef { defName = "TemperateForest" };
+                MapGenerator.AddComponents(this);
+            }
+            if (Scribe.mode == LoadSaveMode.PostLoadInit)
+            {
+                foreach (Thing thing in loadedThings) GenSpawn.Spawn(thing, thing.Position, this, thing.Rotation, respawningAfterLoad: true);
+            }
+            if (Scribe.mode == LoadSaveMode.Saving || Scribe.mode == LoadSaveMode.PostLoadInit) loadedThings = null;
+        }
+
         public int uniqueID;
         public IntVec3 Size;
         public PlanetTile Tile;
@@ -445,7 +549,9 @@ namespace Verse
         public RoofGrid roofGrid = new RoofGrid();
         public FogGrid fogGrid = new FogGrid();
         public TerrainGrid terrainGrid = new TerrainGrid();
-        public ThingGrid thingGrid = new ThingGrid();
+        public ThingGrid thingGrid;
+        public ListerThings listerThings = new ListerThings();
+        public Map() { thingGrid = new ThingGrid(this); }
         public MapPawns mapPawns = new MapPawns();
         public SkyManager skyManager = new SkyManager();
         public PathGrid pathing = new PathGrid();
@@ -457,10 +563,29 @@ namespace Verse
         public T GetDetachedMapComponent<T>() where T : MapComponent => GetCachedMapComponent<T>();
     }
 
-    public class Game
+    public class Game : IExposable
     {
         public List<Map> Maps = new List<Map>();
         public Map CurrentMap;
+        public List<GameComponent> components = new List<GameComponent>();
+        public T GetComponent<T>() where T : GameComponent => components.OfType<T>().FirstOrDefault();
+
+        /// <summary>A loaded game starts as a new one, then reads its ticks, thing ids and maps.</summary>
+        public void ExposeData()
+        {
+            if (Scribe.mode == LoadSaveMode.LoadingVars) GameMaker.MakeNewGame(this);
+            int ticks = Find.TickManager.TicksGame;
+            Scribe_Values.Look(ref ticks, "ticksGame");
+            Scribe_Values.Look(ref ThingMaker.lastThingID, "lastThingID");
+            Scribe_Collections.Look(ref Maps, "maps", LookMode.Deep);
+            int currentMapIndex = Maps?.IndexOf(CurrentMap) ?? -1;
+            Scribe_Values.Look(ref currentMapIndex, "currentMapIndex", -1);
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                Find.TickManager.TicksGame = ticks;
+                CurrentMap = currentMapIndex >= 0 ? Maps[currentMapIndex] : null;
+            }
+        }
     }
     public class MapComponent
     {
@@ -666,6 +791,13 @@ namespace Verse.AI
         public Job(JobDef def) : this() { this.def = def; }
         public Job(JobDef def, LocalTargetInfo targetA) : this(def) { this.targetA = targetA; }
         public LocalTargetInfo GetTarget(TargetIndex ind) => ind == TargetIndex.A ? targetA : LocalTargetInfo.Invalid;
+        public JobDriver MakeDriver(Pawn driverPawn)
+        {
+            var driver = (JobDriver)Activator.CreateInstance(def.driverClass);
+            driver.pawn = driverPawn;
+            driver.job = this;
+            return driver;
+        }
     }
 
     public class Toil
@@ -674,6 +806,7 @@ namespace Verse.AI
         public Action initAction;
         public Action tickAction;
         public ToilCompleteMode defaultCompleteMode = ToilCompleteMode.Instant;
+        public int defaultDuration;
         public RandomSocialMode socialMode = RandomSocialMode.Normal;
     }
 
@@ -690,9 +823,42 @@ namespace Verse.AI
         public List<Action<JobCondition>> finishActions = new List<Action<JobCondition>>();
         public abstract bool TryMakePreToilReservations(bool errorOnFailed);
         protected abstract IEnumerable<Toil> MakeNewToils();
+        private List<Toil> toils;
+        private int curToilIndex = -1;
+        private int ticksLeftThisToil;
+        public bool ended;
+        public Toil CurToil => toils != null && curToilIndex >= 0 && curToilIndex < toils.Count ? toils[curToilIndex] : null;
         public void AddFinishAction(Action<JobCondition> action) => finishActions.Add(action);
-        public void EndJobWith(JobCondition condition) => pawn?.jobs?.EndCurrentJob(condition);
-        public void ReadyForNextToil() { }
+        public void EndJobWith(JobCondition condition) { if (!ended && pawn?.jobs?.curDriver == this) pawn.jobs.EndCurrentJob(condition); }
+        public void ReadyForNextToil() => StartNextToil();
+        public void SetupToils() => toils = MakeNewToils().ToList();
+
+        /// <summary>Runs the next toil's init action; an Instant toil then ends at once, and past the last toil the job succeeds.</summary>
+        public void StartNextToil()
+        {
+            if (ended) return;
+            curToilIndex++;
+            Toil toil = CurToil;
+            if (toil == null) { EndJobWith(JobCondition.Succeeded); return; }
+            ticksLeftThisToil = toil.defaultDuration;
+            toil.initAction?.Invoke();
+            if (!ended && CurToil == toil && toil.defaultCompleteMode == ToilCompleteMode.Instant) StartNextToil();
+        }
+
+        public void DriverTick()
+        {
+            Toil toil = CurToil;
+            if (ended || toil == null) return;
+            if (failConditions.Any(fail => fail())) { EndJobWith(JobCondition.Incompletable); return; }
+            toil.tickAction?.Invoke();
+            if (!ended && CurToil == toil && toil.defaultCompleteMode == ToilCompleteMode.Delay && --ticksLeftThisToil <= 0) StartNextToil();
+        }
+
+        public void Cleanup(JobCondition condition)
+        {
+            ended = true;
+            foreach (Action<JobCondition> action in finishActions) action(condition);
+        }
     }
 
     public static class ToilFailConditions

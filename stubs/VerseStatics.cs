@@ -11,32 +11,6 @@ using Verse.Sound;
 
 namespace Verse
 {
-    public static class Scribe
-    {
-        public static LoadSaveMode mode = LoadSaveMode.Inactive;
-    }
-
-    public static class Scribe_Values
-    {
-        public static void Look<T>(ref T value, string label, T defaultValue = default, bool forceSave = false) { }
-    }
-
-    public static class Scribe_Deep
-    {
-        public static void Look<T>(ref T target, string label, params object[] ctorArgs) { }
-    }
-
-    public static class Scribe_References
-    {
-        public static void Look<T>(ref T refee, string label, bool saveDestroyedThings = false) where T : ILoadReferenceable { }
-    }
-
-    public static class Scribe_Collections
-    {
-        public static void Look<T>(ref List<T> list, string label, LookMode lookMode = LookMode.Undefined, params object[] ctorArgs) { }
-        public static void Look<K, V>(ref Dictionary<K, V> dict, string label, LookMode keyLookMode, LookMode valueLookMode) { }
-    }
-
     public static class Log
     {
         public static void Message(string text) => Console.WriteLine(text);
@@ -134,21 +108,24 @@ namespace Verse
     public static class GenSpawn
     {
         public static Thing Spawn(ThingDef def, IntVec3 loc, Map map) => Spawn(ThingMaker.MakeThing(def), loc, map);
-        public static Thing Spawn(Thing newThing, IntVec3 loc, Map map, Rot4 rot = default)
+        public static Thing Spawn(Thing newThing, IntVec3 loc, Map map, Rot4 rot = default, bool respawningAfterLoad = false)
         {
             newThing.Position = loc;
             newThing.Rotation = rot;
-            newThing.SpawnSetup(map, false);
+            newThing.SpawnSetup(map, respawningAfterLoad);
             return newThing;
         }
     }
 
     public static class ThingMaker
     {
+        public static int lastThingID;
         public static Thing MakeThing(ThingDef def, ThingDef stuff = null)
         {
             var thing = (Thing)Activator.CreateInstance(def.thingClass ?? typeof(Thing));
             thing.def = def;
+            thing.thingIDNumber = ++lastThingID;
+            thing.PostMake();
             return thing;
         }
     }
@@ -168,7 +145,24 @@ namespace Verse
         public static implicit operator TargetInfo(Thing t) => new TargetInfo(t);
     }
 
-    public class TickManager { public int TicksGame; }
+    /// <summary>Each tick: every spawned thing on every map, then the map components, then the game components.</summary>
+    public class TickManager
+    {
+        public int TicksGame;
+        public void DoSingleTick()
+        {
+            TicksGame++;
+            foreach (Map map in Find.Maps.ToList())
+            {
+                foreach (Thing thing in map.listerThings.AllThings.ToList())
+                {
+                    if (thing.Spawned) thing.DoTick();
+                }
+                foreach (MapComponent component in map.components) component.MapComponentTick();
+            }
+            foreach (GameComponent component in Current.Game?.components ?? new List<GameComponent>()) component.GameComponentTick();
+        }
+    }
     public class WindowStack
     {
         public List<object> Windows = new List<object>();
