@@ -38,7 +38,8 @@ namespace VTOLVehicle.Start
                 Console.WriteLine($"  {method.DeclaringType?.FullName}.{method.Name} <- {string.Join(", ", patchers)}");
             }
 
-            return 0;
+            Console.WriteLine("Flight:");
+            return FlightDemo.Run(Path.Combine(Path.GetTempPath(), "vtol-start-save.xml"));
         }
 
         /// <summary>The nearest folder above the working directory or this program that holds About/About.xml.</summary>

@@ -81,7 +81,6 @@ namespace Verse
     public static class DirectXmlLoader
     {
         private const BindingFlags FieldFlags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-        private static readonly List<Def> allDefs = new List<Def>();
 
         public static void LoadDefs(string dir)
         {
@@ -97,20 +96,24 @@ namespace Verse
                     Def def = (Def)Activator.CreateInstance(defType);
                     def.defName = node["defName"]?.InnerText;
                     pending.Add((def, node));
-                    allDefs.Add(def);
+                    Register(def);
                 }
             }
 
             // Fields are filled once every def exists, so a def may name one loaded after it.
             foreach ((Def def, XmlElement node) in pending)
-            {
                 FillObject(def, node);
-                for (Type t = def.GetType(); typeof(Def).IsAssignableFrom(t); t = t.BaseType)
-                    typeof(DefDatabase<>).MakeGenericType(t).GetMethod("Add").Invoke(null, new object[] { def });
-            }
         }
 
-        public static Def FindDef(Type type, string defName) => allDefs.FirstOrDefault(d => d.defName == defName && type.IsInstanceOfType(d));
+        /// <summary>Adds the def to the database of its class and of each def class above it.</summary>
+        public static void Register(Def def)
+        {
+            for (Type t = def.GetType(); typeof(Def).IsAssignableFrom(t); t = t.BaseType)
+                typeof(DefDatabase<>).MakeGenericType(t).GetMethod("Add").Invoke(null, new object[] { def });
+        }
+
+        public static Def FindDef(Type type, string defName)
+            => DefDatabase<Def>.AllDefsListForReading.FirstOrDefault(d => d.defName == defName && type.IsInstanceOfType(d));
 
         private static void FillObject(object obj, XmlElement node)
         {

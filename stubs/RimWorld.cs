@@ -29,6 +29,10 @@ namespace RimWorld
         public List<object> SelectedObjects = new List<object>();
         public Thing SingleSelectedThing => SelectedObjects.Count == 1 ? SelectedObjects[0] as Thing : null;
 
+        public void Select(object obj) { if (!SelectedObjects.Contains(obj)) SelectedObjects.Add(obj); }
+        public void ClearSelection() => SelectedObjects.Clear();
+        public void SelectorOnGUI() => HandleMapClicks();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void HandleMapClicks() { }
 

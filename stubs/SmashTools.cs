@@ -2,6 +2,7 @@
 // not the library. Only the types and members the mod calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Vehicles;
 using Verse;
@@ -83,6 +84,29 @@ namespace SmashTools
         public virtual void StopTargeting() { vehicle = null; }
         public virtual void TargeterOnGUI() { }
         public virtual void TargeterUpdate() { }
+    }
+    /// <summary>
+    /// Makes one of each targeter at startup and calls its PostInit; each frame the host hands input,
+    /// updates and GUI to the targeters that are targeting.
+    /// </summary>
+    [StaticConstructorOnStartup]
+    public static class TargeterManager
+    {
+        public static readonly List<BaseTargeter> Targeters = new List<BaseTargeter>();
+
+        static TargeterManager()
+        {
+            foreach (Type type in GenTypes.AllTypes.Where(t => !t.IsAbstract && typeof(BaseTargeter).IsAssignableFrom(t)))
+            {
+                var targeter = type == typeof(LandingTargeter) ? LandingTargeter.Instance : (BaseTargeter)Activator.CreateInstance(type, nonPublic: true);
+                targeter.PostInit();
+                Targeters.Add(targeter);
+            }
+        }
+
+        public static void ProcessInputEvents() { foreach (BaseTargeter t in Targeters.Where(t => t.IsTargeting).ToList()) t.ProcessInputEvents(); }
+        public static void TargeterUpdate() { foreach (BaseTargeter t in Targeters.Where(t => t.IsTargeting).ToList()) t.TargeterUpdate(); }
+        public static void TargeterOnGUI() { foreach (BaseTargeter t in Targeters.Where(t => t.IsTargeting).ToList()) t.TargeterOnGUI(); }
     }
     public interface IMaterialCacheTarget { }
 

@@ -270,7 +270,9 @@ namespace UnityEngine
 
     public static class Input
     {
-        public static bool GetMouseButton(int button) => false;
+        /// <summary>The buttons held down, set by whoever drives the stand-in's input.</summary>
+        public static readonly bool[] mouseButtonsHeld = new bool[3];
+        public static bool GetMouseButton(int button) => mouseButtonsHeld[button];
     }
 
     public static class Screen

@@ -218,7 +218,9 @@ namespace Verse
     public static class UI
     {
         public static IntVec3 MouseCell() => IntVec3.FromVector3(MouseMapPosition());
-        public static Vector3 MouseMapPosition() => Vector3.zero;
+        /// <summary>Where the mouse points on the map, set by whoever drives the stand-in's input.</summary>
+        public static Vector3 mouseMapPosition;
+        public static Vector3 MouseMapPosition() => mouseMapPosition;
     }
 
     public static class DebugSettings { public static bool godMode; }
@@ -251,6 +253,7 @@ namespace Verse
                         def = (Def)Activator.CreateInstance(field.FieldType);
                         def.defName = field.Name;
                         def.label = field.Name.ToLowerInvariant();
+                        DirectXmlLoader.Register(def);
                     }
                     if (def == null) Log.Error($"Failed to find {field.FieldType.Name} named {field.Name} for {defOf.Name}");
                     else field.SetValue(null, def);
