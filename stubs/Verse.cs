@@ -660,9 +660,13 @@ namespace Verse
     public static class GenGrid
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool Standable(this IntVec3 c, Map map) => c.InBounds(map);
+        public static bool Standable(this IntVec3 c, Map map)
+            => c.Walkable(map) && map.thingGrid.ThingsListAt(c).All(t => t.def.passability == Traversability.Standable);
+        /// <summary>On the map, on passable terrain and under no impassable thing.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool Walkable(this IntVec3 c, Map map) => c.InBounds(map);
+        public static bool Walkable(this IntVec3 c, Map map)
+            => c.InBounds(map) && map.terrainGrid.TerrainAt(c).passability != Traversability.Impassable
+               && map.thingGrid.ThingsListAt(c).All(t => t.def.passability != Traversability.Impassable);
         public static bool InBounds(IntVec3 c, Map map) => c.InBounds(map);
     }
 
