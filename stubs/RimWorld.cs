@@ -2,6 +2,7 @@
 // Only the types and members the mod calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Verse;
@@ -52,8 +53,12 @@ namespace RimWorld
         public bool gameEnding;
         private int ticksToGameOver = -1;
 
+        /// <summary>The game ends when no free colonist is spawned on any map.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void CheckOrUpdateGameOver() { }
+        public void CheckOrUpdateGameOver()
+        {
+            if (!Find.Maps.Any(m => m.mapPawns.FreeColonists.Count > 0)) gameEnding = true;
+        }
     }
 
     public class CompLaunchable : ThingComp
@@ -73,22 +78,22 @@ namespace RimWorld
     public class WorkGiver_Refuel : WorkGiver_Scanner
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool HasJobOnThing(Pawn pawn, Thing t, bool forced = false) => false;
+        public override bool HasJobOnThing(Pawn pawn, Thing t, bool forced = false) => t != null;
     }
     public class WorkGiver_Repair : WorkGiver_Scanner
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool HasJobOnThing(Pawn pawn, Thing t, bool forced = false) => false;
+        public override bool HasJobOnThing(Pawn pawn, Thing t, bool forced = false) => t != null;
     }
     public class WorkGiver_Deconstruct : WorkGiver_Scanner
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool HasJobOnThing(Pawn pawn, Thing t, bool forced = false) => false;
+        public override bool HasJobOnThing(Pawn pawn, Thing t, bool forced = false) => t != null;
     }
     public class WorkGiver_FixBrokenDownBuilding : WorkGiver_Scanner
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool HasJobOnThing(Pawn pawn, Thing t, bool forced = false) => false;
+        public override bool HasJobOnThing(Pawn pawn, Thing t, bool forced = false) => t != null;
     }
     public class JobGiver_AIFightEnemy
     {
@@ -137,10 +142,11 @@ namespace RimWorld.Planet
         public Map Map;
         public bool HasMap => Map != null;
         [MethodImpl(MethodImplOptions.NoInlining)]
+        /// <summary>A map is removed once no free colonist is spawned on it.</summary>
         public virtual bool ShouldRemoveMapNow(out bool alsoRemoveWorldObject)
         {
-            alsoRemoveWorldObject = false;
-            return false;
+            alsoRemoveWorldObject = true;
+            return Map != null && Map.mapPawns.FreeColonists.Count == 0;
         }
     }
 }

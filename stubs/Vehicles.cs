@@ -35,7 +35,7 @@ namespace Vehicles
 
         public VehicleDef VehicleDef => def as VehicleDef;
 
-        public VehiclePawn() { ignition = new VehicleIgnitionController(this); }
+        public VehiclePawn() { ignition = new VehicleIgnitionController(this); RaceProps.Humanlike = false; }
 
         /// <summary>One handler for each role the def lists, and the framework's comps found among the def's comps.</summary>
         public override void PostMake()
