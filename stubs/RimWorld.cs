@@ -18,11 +18,27 @@ namespace RimWorld
         private static readonly List<Map> tmpMaps = new List<Map>();
         private static readonly List<Pawn> tmpPawns = new List<Pawn>();
 
+        private readonly List<Pawn> entries = new List<Pawn>();
         private bool entriesDirty = true;
         public void MarkColonistsDirty() => entriesDirty = true;
+        public List<Pawn> Entries { get { CheckRecacheEntries(); return entries; } }
 
+        /// <summary>The free colonists of each map in turn; the map index is the second local.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void CheckRecacheEntries() { }
+        private void CheckRecacheEntries()
+        {
+            if (!entriesDirty) return;
+            entriesDirty = false;
+            entries.Clear();
+            tmpMaps.Clear();
+            tmpMaps.AddRange(Find.Maps);
+            for (int i = 0; i < tmpMaps.Count; i++)
+            {
+                tmpPawns.Clear();
+                tmpPawns.AddRange(tmpMaps[i].mapPawns.FreeColonists);
+                entries.AddRange(tmpPawns);
+            }
+        }
     }
 
     public class Selector
