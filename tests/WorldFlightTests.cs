@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+using System.Linq;
+using RimWorld.Planet;
+using SmashTools.Targeting;
+using UnityEngine;
+using Vehicles.World;
+using Verse;
+using VTOLVehicle.Start;
+using Xunit;
+
+namespace VTOLVehicle.Tests
+{
+    public class WorldFlightTests
+    {
+        private static AerialVehicleInFlight FlightOf(VtolVehiclePawn vtol)
+            => Find.World.GetComponent<VehicleWorldObjectsHolder>().AerialVehicles.SingleOrDefault(a => a.Vehicle == vtol);
+
+        [Fact]
+        public void LaunchFliesOutThroughTheEdgeFacingTheDestination()
+        {
+            VtolVehiclePawn vtol = TestHost.Airborne();
+            var targets = new TargetData<GlobalTargetInfo>(new List<GlobalTargetInfo> { new GlobalTargetInfo(new PlanetTile(5)) });
+            vtol.CompVehicleLauncher.Launch(targets, null);
+            Assert.Equal(VtolJobDefOf.VTOLVehicle_Launch, vtol.CurJobDef);
+
+            IntVec3 lastCell = vtol.Position;
+            FlightDemo.TickUntil(() => { if (vtol.Spawned) lastCell = vtol.Position; return !vtol.Spawned; }, 5000);
+
+            Assert.True(lastCell.x >= 45, $"left the map at {lastCell}, not through the east edge");
+            AerialVehicleInFlight flight = FlightOf(vtol);
+            Assert.Equal(new PlanetTile(5), flight.flightPath.Last().Tile);
+            Assert.True(vtol.CompVehicleLauncher.inFlight);
+        }
+
+        [Fact]
+        public void ArrivalFromTheWorldEntersAtTheEdgeAndLandsWithTheChosenAngle()
+        {
+            Map map = TestHost.NewMap();
+            VtolVehiclePawn vtol = FlightDemo.SpawnExampleCraft(map);
+            vtol.DeSpawn();
+            AerialVehicleInFlight.Create(vtol, new PlanetTile(5));
+            IntVec3 landingCell = new IntVec3(25, 0, 25);
+            var action = new VtolArrivalAction_LandToCell(vtol, new MapParent { Map = map, Tile = map.Tile }, landingCell, Rot4.North, 135f);
+
+            action.Arrived(new GlobalTargetInfo(map.Tile));
+
+            Assert.True(vtol.Spawned && vtol.IsFlying);
+            Assert.True(vtol.Position.x >= 45, $"entered at {vtol.Position}, not from the east edge");
+            Assert.Null(FlightOf(vtol));
+            FlightDemo.TickUntil(() => vtol.IsGrounded, 5000);
+            Assert.Equal(landingCell, vtol.Position);
+            Assert.Equal(135f, vtol.FacingAngle, 1f);
+        }
+
+        [Fact]
+        public void WorldFlightRulesRefuseVacuumAndInvalidTargetsAndPickTheOppositeEdge()
+        {
+            VtolVehiclePawn vtol = TestHost.NewCraft();
+            Assert.True(VtolWorldFlightUtility.CanUseSpaceTransition(vtol, new GlobalTargetInfo(new PlanetTile(5)), out _));
+            Assert.False(VtolWorldFlightUtility.CanUseSpaceTransition(vtol, new GlobalTargetInfo(PlanetTile.Invalid), out _));
+            Map orbit = MapGenerator.GenerateMap(new IntVec3(20, 1, 20), new PlanetTile(7));
+            orbit.Biome.inVacuum = true;
+            Assert.False(VtolWorldFlightUtility.CanUseSpaceTransition(vtol, new GlobalTargetInfo(IntVec3.Zero, orbit), out TaggedString failure));
+            Assert.Equal("VTOL_CannotCrossSpace".Translate(vtol.LabelShort), failure.ToString());
+            Assert.False(VtolWorldFlightUtility.CanUseLocalFlight(vtol, orbit, out _));
+
+            Assert.True(VtolWorldFlightUtility.TryWorldDirection(new PlanetTile(0), new PlanetTile(60), out Vector2 north));
+            Assert.True(north.y > 0.99f);
+            Assert.False(VtolWorldFlightUtility.TryWorldDirection(new PlanetTile(3), new PlanetTile(3), out _));
+            // Travelling north, the craft comes in over the south edge, clear of it by its half size.
+            Assert.Equal(new IntVec3(25, 0, 2), VtolWorldFlightUtility.EntryCellForTravelDirection(vtol, vtol.Map, Vector2.up));
+        }
+    }
+}
