@@ -9,8 +9,10 @@ namespace Verse
 {
     public static class GameMaker
     {
+        /// <summary>A new game, or with game given the fresh start of a game being loaded.</summary>
         public static Game MakeNewGame(Game game = null)
         {
+            bool started = game == null;
             game ??= new Game();
             Current.Game = game;
             Find.TickManager = new TickManager();
@@ -19,6 +21,7 @@ namespace Verse
                 Find.World.components.Add((WorldComponent)Activator.CreateInstance(type, Find.World));
             foreach (Type type in GenTypes.AllTypes.Where(t => !t.IsAbstract && typeof(GameComponent).IsAssignableFrom(t)))
                 game.components.Add((GameComponent)(type.GetConstructor(new[] { typeof(Game) }) != null ? Activator.CreateInstance(type, game) : Activator.CreateInstance(type)));
+            if (started) game.components.ForEach(c => c.StartedNewGame());
             return game;
         }
     }

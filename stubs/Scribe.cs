@@ -239,6 +239,7 @@ namespace Verse
         {
             Game game = null;
             Scribe.LoadFromFile(file, () => Scribe_Deep.Look(ref game, "game"));
+            game.components.ForEach(c => c.LoadedGame());
             return game;
         }
     }

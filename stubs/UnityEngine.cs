@@ -299,8 +299,10 @@ namespace UnityEngine
     {
         public static Color color = Color.white;
         public static GUISkin skin = new GUISkin();
-        public static void Label(Rect rect, string text) { }
-        public static void Label(Rect rect, string text, GUIStyle style) { }
+        /// <summary>The text of every label drawn, in order; the stand-in draws nothing on a screen.</summary>
+        public static readonly System.Collections.Generic.List<string> labelsDrawn = new System.Collections.Generic.List<string>();
+        public static void Label(Rect rect, string text) => labelsDrawn.Add(text);
+        public static void Label(Rect rect, string text, GUIStyle style) => labelsDrawn.Add(text);
         public static void DrawTexture(Rect rect, Texture tex) { }
     }
 }

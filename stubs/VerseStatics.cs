@@ -170,7 +170,8 @@ namespace Verse
     }
     public class LetterStack
     {
-        public void ReceiveLetter(TaggedString label, TaggedString text, LetterDef textLetterDef) => Log.Message(label + ": " + text);
+        public readonly List<string> letters = new List<string>();
+        public void ReceiveLetter(TaggedString label, TaggedString text, LetterDef textLetterDef) { letters.Add(label); Log.Message(label + ": " + text); }
     }
     public class LetterDef : Def { }
     public class MessageTypeDef : Def { }
