@@ -44,6 +44,22 @@ namespace VTOLVehicle.Tests
         }
 
         [Fact]
+        public void TurretArcTurnsWithTheBodyAndGivesTheFacingThatAimsItsCentre()
+        {
+            VtolVehiclePawn vtol = TestHost.Airborne();
+            var turret = new VtolVehicleTurret(vtol) { angleRestricted = new Vector2(300f, 60f), rotateVehicleToTargetWhileTargeting = true };
+            Vector3 at = turret.VtolTurretLocation;
+            Assert.True(turret.VtolAngleBetween(at + new Vector3(1f, 0f, 10f)));
+            Assert.False(turret.VtolAngleBetween(at + new Vector3(10f, 0f, 0f)));
+
+            vtol.FacingAngle = 90f;
+            at = turret.VtolTurretLocation;
+            Assert.True(turret.VtolAngleBetween(at + new Vector3(10f, 0f, 0f)));
+            Assert.True(turret.TryGetVehicleFacingForTarget(at + new Vector3(0f, 0f, -10f), out float facing));
+            Assert.Equal(180f, facing, 1f);
+        }
+
+        [Fact]
         public void DamageWhileAirborneHitsTheCraftWhereItFliesNow()
         {
             VtolVehiclePawn vtol = TestHost.Airborne();
