@@ -245,7 +245,9 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
+        /// <summary>Where each mesh was drawn and with what; the stand-in draws nothing on a screen.</summary>
+        public static readonly System.Collections.Generic.List<(Vector3 position, Material material)> meshesDrawn = new System.Collections.Generic.List<(Vector3, Material)>();
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) => meshesDrawn.Add((position, material));
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera, int submesh, MaterialPropertyBlock props) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submesh, MaterialPropertyBlock props) { }

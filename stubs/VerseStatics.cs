@@ -295,7 +295,8 @@ namespace Verse
 
     public static class ShaderDatabase { public static readonly Shader Transparent = new Shader(); public static readonly Shader Cutout = new Shader(); }
     public static class ShaderPropertyIDs { public static readonly int Color = 1; }
-    public static class MatBases { public static readonly Material SunShadowFade = new Material(ShaderDatabase.Transparent); }
+    /// <summary>SunShadowFade carries the colour of shade in daylight, as the sky leaves it at midday.</summary>
+    public static class MatBases { public static readonly Material SunShadowFade = new Material(ShaderDatabase.Transparent) { color = new Color(0.25f, 0.25f, 0.25f, 1f) }; }
 
     public static class BaseContent
     {

@@ -79,6 +79,18 @@ namespace VTOLVehicle.Tests
             Assert.Equal(VtolDrawUtility.BodyAltitude + vtol.FlightProps.bodyAltitudeOffset, vtol.DrawPos.y, 3);
             Assert.NotEqual(groundY, vtol.DrawPos.y);
 
+            // The shadow is a dark mesh on the overlay layer, and none is drawn onto a roof.
+            bool Shadow((Vector3 position, Material material) m) => m.material?.color.a > 0f && m.material.color.r == 0f
+                && Mathf.Abs(m.position.y - AltitudeLayer.MetaOverlays.AltitudeFor()) < 0.001f;
+            Graphics.meshesDrawn.Clear();
+            vtol.DynamicDrawPhaseAt(DrawPhase.Draw, vtol.DrawPos);
+            Assert.Contains(Graphics.meshesDrawn, Shadow);
+            foreach (IntVec3 cell in vtol.OccupiedRect().ExpandedBy(2)) vtol.Map.roofGrid.SetRoof(cell, new RoofDef { defName = "RoofConstructed" });
+            Graphics.meshesDrawn.Clear();
+            vtol.DynamicDrawPhaseAt(DrawPhase.Draw, vtol.DrawPos);
+            Assert.DoesNotContain(Graphics.meshesDrawn, Shadow);
+            foreach (IntVec3 cell in vtol.OccupiedRect().ExpandedBy(2)) vtol.Map.roofGrid.SetRoof(cell, null);
+
             UI.mouseMapPosition = vtol.RealPosition;
             var underMouse = AccessTools.Method(typeof(Selector), "SelectableObjectsUnderMouse");
             Assert.DoesNotContain(vtol, (IEnumerable<object>)underMouse.Invoke(Find.Selector, null));
