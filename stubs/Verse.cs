@@ -343,7 +343,7 @@ namespace Verse
         public virtual void PreApplyDamage(ref DamageInfo dinfo, out bool absorbed) { absorbed = false; }
         public virtual void DynamicDrawPhaseAt(DrawPhase phase, Vector3 drawLoc, bool flip = false) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual bool BlocksPawn(Pawn p) => false;
+        public virtual bool BlocksPawn(Pawn p) => def?.passability == Traversability.Impassable;
         public string GetUniqueLoadID() => "Thing_" + thingIDNumber;
         public override string ToString() => LabelShort ?? GetType().Name;
     }

@@ -18,14 +18,17 @@ namespace VTOLVehicle.Tests
         }
 
         [Fact]
-        public void CellsUnderTheCraftAreWalkableOnlyWhileItIsAirborne()
+        public void CellsUnderTheCraftAreWalkableAndUnblockedOnlyWhileItIsAirborne()
         {
             VtolVehiclePawn vtol = TestHost.NewCraft();
+            Pawn walker = Colonist(vtol.Map, new IntVec3(20, 0, 20));
             Assert.False(FlightDemo.StartCell.Walkable(vtol.Map));
+            Assert.True(vtol.BlocksPawn(walker));
             FlightDemo.PressGizmo(vtol, "VTOL_TakeOffLabel");
             FlightDemo.TickUntil(() => vtol.IsFlying, 1000);
             Assert.True(FlightDemo.StartCell.Walkable(vtol.Map));
             Assert.True(FlightDemo.StartCell.Standable(vtol.Map));
+            Assert.False(vtol.BlocksPawn(walker));
         }
 
         [Fact]
