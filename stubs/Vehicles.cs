@@ -103,7 +103,13 @@ namespace Vehicles
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public int AddOrTransfer(Thing thing, int count) => 0;
+        public int AddOrTransfer(Thing thing, int count)
+        {
+            if (thing.Spawned) thing.DeSpawn();
+            inventory.innerContainer.Add(thing);
+            thing.holdingOwner = inventory.innerContainer;
+            return count;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DisembarkPawn(Pawn pawn)
@@ -153,7 +159,7 @@ namespace Vehicles
         public void Launch(TargetData<GlobalTargetInfo> targetData, IArrivalAction arrivalAction) { inFlight = true; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private TargetValidation CanTarget(GlobalTargetInfo target) => default;
+        private TargetValidation CanTarget(GlobalTargetInfo target) => target.IsValid ? TargetValidation.Success : TargetValidation.Failed;
     }
 
     public class VehicleIgnitionController
@@ -507,20 +513,38 @@ namespace Vehicles
         public static void SetProperties(IMaterialCacheTarget target, GraphicDataRGB data, Func<Rot8, Texture2D> tex, Func<Rot8, Texture2D> mask) { }
     }
 
+    /// <summary>
+    /// Picks a landing cell on a map for a vehicle: keeps the vehicle, the action to call with the
+    /// cell and rotation, the map and a validator until the targeting stops.
+    /// </summary>
     public class LandingTargeter : SmashTools.BaseTargeter
     {
         public enum PositionState { Valid, Invalid, Occupied, Restricted }
 
         public static LandingTargeter Instance = new LandingTargeter();
 
+        private Action<LocalTargetInfo, Rot4> action;
+        private Func<LocalTargetInfo, bool> targetValidator;
+        private Map map;
+        private Rot4 landingRotation;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void BeginTargeting(VehiclePawn vehicle, Action<LocalTargetInfo, Rot4> action) { this.vehicle = vehicle; }
+        public void BeginTargeting(VehiclePawn vehicle, Action<LocalTargetInfo, Rot4> action)
+        {
+            this.vehicle = vehicle;
+            this.action = action;
+            map = vehicle.Map ?? Find.CurrentMap;
+            targetValidator = null;
+            landingRotation = Rot4.North;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BeginTargetingAndFocusMap(VehiclePawn vehicle, Map map, Action<LocalTargetInfo, Rot4> action, Func<LocalTargetInfo, bool> targetValidator = null,
             Action actionWhenFinished = null, Texture2D mouseAttachment = null, bool allowRotating = false, bool forcedTargeting = false)
         {
-            this.vehicle = vehicle;
+            Current.Game.CurrentMap = map;
+            BeginTargeting(vehicle, action);
+            this.targetValidator = targetValidator;
         }
 
         public static Color GhostDrawerColor(PositionState state) => state switch
@@ -530,8 +554,19 @@ namespace Vehicles
             _ => new Color(1f, 0f, 0f),
         };
 
+        /// <summary>The stand-in keeps no restriction cache; the host calls this to clear it.</summary>
+        private static void ResetRestrictionCache() { }
+
+        private void TryCancelTargeter() => StopTargeting();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void StopTargeting() { vehicle = null; }
+        public override void StopTargeting()
+        {
+            vehicle = null;
+            action = null;
+            targetValidator = null;
+            map = null;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void ProcessInputEvents() { }
@@ -543,7 +578,12 @@ namespace Vehicles
         public override void TargeterOnGUI() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public PositionState GetPosState(LocalTargetInfo localTargetInfo, bool disregardRestriction = false) => PositionState.Valid;
+        public PositionState GetPosState(LocalTargetInfo localTargetInfo, bool disregardRestriction = false)
+        {
+            if (map == null || !localTargetInfo.Cell.InBounds(map)) return PositionState.Invalid;
+            if (!disregardRestriction && targetValidator != null && !targetValidator(localTargetInfo)) return PositionState.Restricted;
+            return PositionState.Valid;
+        }
     }
 
     public class LaunchProtocol

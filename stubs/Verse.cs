@@ -53,6 +53,7 @@ namespace Verse
         public bool CanBenefitFromCover;
         public AltitudeLayer altitudeLayer = AltitudeLayer.Item;
         public ProjectileProperties projectile;
+        public float BaseMass;
         public IntVec2 Size => size;
         public T GetCompProperties<T>() where T : CompProperties => comps?.OfType<T>().FirstOrDefault();
     }
@@ -302,6 +303,7 @@ namespace Verse
         public string Label => LabelShort;
         public string LabelShortCap => LabelShort;
         public int HitPoints = 100;
+        public int stackCount = 1;
         public virtual Graphic Graphic => def?.graphic;
         public virtual DamageWorker.DamageResult TakeDamage(DamageInfo dinfo)
         {
@@ -395,6 +397,7 @@ namespace Verse
 
     public class RaceProperties { public bool Animal; public bool Humanlike = true; }
     public class Pawn_MindState { public Thing enemyTarget; }
+    public class Pawn_InventoryTracker { public ThingOwner innerContainer = new ThingOwner(); }
 
     public class Pawn_JobTracker
     {
@@ -433,6 +436,7 @@ namespace Verse
         public Faction factionInt;
         public Pawn_JobTracker jobs;
         public Pawn_MindState mindState = new Pawn_MindState();
+        public Pawn_InventoryTracker inventory = new Pawn_InventoryTracker();
         public RaceProperties RaceProps = new RaceProperties();
         public bool Dead;
         public bool Downed;

@@ -388,7 +388,8 @@ namespace RimWorld
 
     public static class MassUtility
     {
-        public static float InventoryMass(Pawn p) => 0f;
+        /// <summary>The mass of every stack the pawn carries in its inventory.</summary>
+        public static float InventoryMass(Pawn p) => p.inventory.innerContainer.Sum(t => t.def.BaseMass * t.stackCount);
     }
 
     public static class MainTabWindowUtility

@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using Vehicles;
 using Verse;
 using VTOLVehicle.Start;
 using Xunit;
@@ -44,6 +45,22 @@ namespace VTOLVehicle.Tests
 
             vtol.BeginTakeoff();
             Assert.True(vtol.IsGrounded);
+        }
+
+        [Fact]
+        public void ACraftWithoutFlightIsRefusedLaunchOnlyPastItsCargoCapacity()
+        {
+            VtolVehiclePawn vtol = TestHost.NewCraft();
+            vtol.MovementPermissions = MovementPermissions.Land;
+            VehicleStatDefOf.CargoCapacity.defaultBaseValue = 100f;
+            var crateDef = new ThingDef { defName = "Crate", BaseMass = 60f };
+            string reason = null;
+
+            vtol.AddOrTransfer(ThingMaker.MakeThing(crateDef), 1);
+            Assert.True(vtol.CompVehicleLauncher.CanLaunchWithCargoCapacity(ref reason));
+            vtol.AddOrTransfer(ThingMaker.MakeThing(crateDef), 1);
+            Assert.False(vtol.CompVehicleLauncher.CanLaunchWithCargoCapacity(ref reason));
+            Assert.Equal("VF_CannotLaunchOverEncumbered".Translate(vtol.LabelShort), reason);
         }
 
         [Fact]

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using RimWorld.Planet;
 using SmashTools.Targeting;
 using UnityEngine;
+using Vehicles;
 using Vehicles.World;
 using Verse;
 using VTOLVehicle.Start;
@@ -14,6 +16,77 @@ namespace VTOLVehicle.Tests
     {
         private static AerialVehicleInFlight FlightOf(VtolVehiclePawn vtol)
             => Find.World.GetComponent<VehicleWorldObjectsHolder>().AerialVehicles.SingleOrDefault(a => a.Vehicle == vtol);
+
+        /// <summary>Presses the left button on the cell, drags it to dragTo if given, and releases it.</summary>
+        private static void PickLandingCell(IntVec3 cell, IntVec3? dragTo = null)
+        {
+            UI.mouseMapPosition = cell.ToVector3Shifted();
+            Input.mouseButtonsHeld[0] = true;
+            Event.current = new Event { type = EventType.MouseDown, button = 0 };
+            SmashTools.TargeterManager.ProcessInputEvents();
+            if (dragTo.HasValue)
+            {
+                UI.mouseMapPosition = dragTo.Value.ToVector3Shifted();
+                Event.current = new Event();
+                SmashTools.TargeterManager.ProcessInputEvents();
+            }
+            Input.mouseButtonsHeld[0] = false;
+            Event.current = new Event { type = EventType.MouseUp, button = 0 };
+            SmashTools.TargeterManager.ProcessInputEvents();
+        }
+
+        /// <summary>A press on a roofed cell is refused and targeting stays open; then a drag from the landing cell to about 67.5 degrees picks it.</summary>
+        private static void RefuseRoofedCellThenPick(Map map, IntVec3 landingCell)
+        {
+            IntVec3 roofed = new IntVec3(15, 0, 35);
+            map.roofGrid.SetRoof(roofed, new RoofDef { defName = "RoofConstructed" });
+            PickLandingCell(roofed);
+            Assert.True(LandingTargeter.Instance.IsTargeting);
+            PickLandingCell(landingCell, landingCell + new IntVec3(5, 0, 2));
+            Assert.False(LandingTargeter.Instance.IsTargeting);
+        }
+
+        [Fact]
+        public void LandingPickForALaunchFliesOutAndLandsOnThePickedCellAtTheDraggedAngle()
+        {
+            VtolVehiclePawn vtol = TestHost.NewCraft();
+            Map map = vtol.Map;
+            var mapParent = new MapParent { Map = map, Tile = map.Tile };
+            var targets = new TargetData<GlobalTargetInfo>(new List<GlobalTargetInfo> { new GlobalTargetInfo(mapParent) });
+            LandingTargeter.Instance.BeginTargeting(vtol, (cell, rot) => Traverse.Create(vtol.CompVehicleLauncher.launchProtocol)
+                .Method("StartTargetingLocalMap", vtol, targets, mapParent, cell, rot).GetValue());
+            IntVec3 landingCell = new IntVec3(30, 0, 20);
+
+            RefuseRoofedCellThenPick(map, landingCell);
+
+            Assert.Equal(VtolJobDefOf.VTOLVehicle_Launch, vtol.CurJobDef);
+            FlightDemo.TickUntil(() => !vtol.Spawned, 5000);
+            AerialVehicleInFlight flight = FlightOf(vtol);
+            ((ArrivalAction_LoadMap)flight.arrivalAction).Arrived(flight.flightPath.Last().target);
+            FlightDemo.TickUntil(() => vtol.IsGrounded, 5000);
+            Assert.Equal(landingCell, vtol.Position);
+            Assert.Equal(67.5f, vtol.FacingAngle, 1f);
+        }
+
+        [Fact]
+        public void TargetedDropOpensTheLandingPickAndLandsOnThePickedCellAtTheDraggedAngle()
+        {
+            Map map = TestHost.NewMap();
+            VtolVehiclePawn vtol = FlightDemo.SpawnExampleCraft(map);
+            vtol.DeSpawn();
+            AerialVehicleInFlight.Create(vtol, new PlanetTile(5));
+            IntVec3 landingCell = new IntVec3(25, 0, 25);
+
+            new AerialVehicleArrivalModeWorker_TargetedDrop().VehicleArrived(vtol, map);
+            Assert.True(VtolLandingOrientationController.Active);
+            RefuseRoofedCellThenPick(map, landingCell);
+
+            Assert.True(vtol.Spawned && vtol.IsFlying);
+            Assert.Null(FlightOf(vtol));
+            FlightDemo.TickUntil(() => vtol.IsGrounded, 5000);
+            Assert.Equal(landingCell, vtol.Position);
+            Assert.Equal(67.5f, vtol.FacingAngle, 1f);
+        }
 
         [Fact]
         public void LaunchFliesOutThroughTheEdgeFacingTheDestination()
@@ -63,6 +136,9 @@ namespace VTOLVehicle.Tests
             Assert.False(VtolWorldFlightUtility.CanUseSpaceTransition(vtol, new GlobalTargetInfo(IntVec3.Zero, orbit), out TaggedString failure));
             Assert.Equal("VTOL_CannotCrossSpace".Translate(vtol.LabelShort), failure.ToString());
             Assert.False(VtolWorldFlightUtility.CanUseLocalFlight(vtol, orbit, out _));
+            TargetValidation CanTarget(GlobalTargetInfo target) => Traverse.Create(vtol.CompVehicleLauncher).Method("CanTarget", target).GetValue<TargetValidation>();
+            Assert.True(CanTarget(new GlobalTargetInfo(new PlanetTile(5))).valid);
+            Assert.Equal(failure.ToString(), CanTarget(new GlobalTargetInfo(IntVec3.Zero, orbit)).tooltip);
 
             Assert.True(VtolWorldFlightUtility.TryWorldDirection(new PlanetTile(0), new PlanetTile(60), out Vector2 north));
             Assert.True(north.y > 0.99f);
