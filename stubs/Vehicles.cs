@@ -76,6 +76,15 @@ namespace Vehicles
         public void StopSustainerOnVehicle(VehicleSustainerEventEntry<VehicleEventDef> entry) { }
         public void Comps_PostDraw() { }
 
+        /// <summary>The vehicle's own draw, then each turret not attached to another, at the vehicle's place and rotation.</summary>
+        public override void DynamicDrawPhaseAt(DrawPhase phase, Vector3 drawLoc, bool flip = false)
+        {
+            base.DynamicDrawPhaseAt(phase, drawLoc, flip);
+            var transformData = new TransformData(drawLoc, FullRotation, Transform.rotation);
+            foreach (VehicleTurret turret in CompVehicleTurrets?.Turrets ?? new List<VehicleTurret>())
+                if (turret.attachedTo == null) turret.DynamicDrawPhaseAt(phase, transformData);
+        }
+
         public override DamageWorker.DamageResult TakeDamage(DamageInfo dinfo) => TakeDamage(dinfo, IntVec2.Zero);
         public virtual DamageWorker.DamageResult TakeDamage(DamageInfo dinfo, IntVec2 cell) => base.TakeDamage(dinfo);
 
@@ -248,10 +257,64 @@ namespace Vehicles
         public override void PostExposeData() => Scribe_Values.Look(ref Fuel, "fuel");
     }
 
+    public class CompProperties_VehicleTurrets : VehicleCompProperties
+    {
+        public List<VehicleTurret> turrets = new List<VehicleTurret>();
+        public CompProperties_VehicleTurrets() { compClass = typeof(CompVehicleTurrets); }
+    }
+
+    /// <summary>
+    /// Makes the vehicle's turrets from the def's entries, each of its entry's own type; ticks them
+    /// with the vehicle and fires the bursts they queue, one shot each ticksBetweenShots.
+    /// </summary>
     public class CompVehicleTurrets : VehicleComp
     {
+        private class Burst { public VehicleTurret turret; public int shotsLeft; public int ticksUntilShot; }
+
         public List<VehicleTurret> Turrets = new List<VehicleTurret>();
         public bool Deploying;
+        private readonly List<Burst> queue = new List<Burst>();
+
+        private CompProperties_VehicleTurrets Props => (CompProperties_VehicleTurrets)props;
+
+        public override void Initialize(CompProperties props)
+        {
+            base.Initialize(props);
+            Turrets = Props.turrets.Select(reference => (VehicleTurret)Activator.CreateInstance(reference.GetType(), Vehicle, reference)).ToList();
+        }
+
+        public override void PostSpawnSetup(bool respawningAfterLoad)
+        {
+            foreach (VehicleTurret turret in Turrets) turret.PostSpawnSetup(respawningAfterLoad);
+        }
+
+        public bool IsQueued(VehicleTurret turret) => queue.Any(burst => burst.turret == turret);
+        public void QueueBurst(VehicleTurret turret) => queue.Add(new Burst { turret = turret, shotsLeft = turret.CurrentFireMode.shotsPerBurst });
+
+        public override void CompTick()
+        {
+            foreach (VehicleTurret turret in Turrets) turret.Tick();
+            foreach (Burst burst in queue.ToList())
+            {
+                if (burst.ticksUntilShot-- > 0) continue;
+                burst.turret.FireTurret();
+                burst.ticksUntilShot = burst.turret.CurrentFireMode.ticksBetweenShots;
+                if (--burst.shotsLeft <= 0 || !burst.turret.targetInfo.IsValid) queue.Remove(burst);
+            }
+        }
+
+        /// <summary>The turrets are saved whole; after loading each finds its def entry again by key.</summary>
+        public override void PostExposeData()
+        {
+            Scribe_Collections.Look(ref Turrets, "turrets", LookMode.Deep);
+            if (Scribe.mode != LoadSaveMode.PostLoadInit) return;
+            foreach (VehicleTurret turret in Turrets)
+            {
+                turret.vehicle = Vehicle;
+                turret.reference = Props.turrets.FirstOrDefault(reference => reference.key == turret.key);
+                turret.PostPostLoadInit();
+            }
+        }
     }
 
     public class VehicleDrawTracker { public Turret_RecoilTracker recoilTracker = new Turret_RecoilTracker(); }
@@ -282,7 +345,14 @@ namespace Vehicles
     public enum TurretType { Static, Rotatable }
 
     public class TurretCooldownProperties { public float heatPerShot; }
-    public class FireMode { public float forcedMissRadius; public bool canMiss = true; }
+    public class FireMode
+    {
+        public float forcedMissRadius;
+        public bool canMiss = true;
+        public int shotsPerBurst = 1;
+        public int ticksBetweenShots = 10;
+        public int ticksBetweenBursts = 60;
+    }
 
     public class AnimationProperties
     {
@@ -355,7 +425,13 @@ namespace Vehicles
 
     public static class TargetingHelper
     {
-        public static bool TryGetTarget(VehicleTurret turret, ref LocalTargetInfo target) => target.IsValid;
+        /// <summary>The nearest hostile within the turret's range, searched for from its vehicle.</summary>
+        public static bool TryGetTarget(VehicleTurret turret, ref LocalTargetInfo target)
+        {
+            IAttackTarget found = AttackTargetFinder.BestAttackTarget(turret.vehicle, TargetScanFlags.NeedThreat, null, turret.MinRange, turret.MaxRange);
+            target = found != null ? new LocalTargetInfo(found.Thing) : LocalTargetInfo.Invalid;
+            return target.IsValid;
+        }
     }
 
     public class VehicleModSettings { public DebugSettingsVehicles debug = new DebugSettingsVehicles(); }
@@ -395,6 +471,7 @@ namespace Vehicles
         public static Func<VehicleTurret, Projectile> LaunchProjectileCE;
         protected float rotationTargeted;
         protected bool ticking;
+        private int ticksUntilNextBurst;
 
         public float TurretRotation { get => transform.rotation; set => transform.rotation = value.ClampAngle(); }
         public float TurretRotationTargeted { get => rotationTargeted; set => rotationTargeted = value.ClampAngle(); }
@@ -434,25 +511,100 @@ namespace Vehicles
 
         public VehicleTurret() { }
         public VehicleTurret(VehiclePawn vehicle) { this.vehicle = vehicle; }
-        public VehicleTurret(VehiclePawn vehicle, VehicleTurret reference) { this.vehicle = vehicle; }
+        public VehicleTurret(VehiclePawn vehicle, VehicleTurret reference)
+        {
+            this.vehicle = vehicle;
+            this.reference = reference;
+            CopySettingsFromReference();
+        }
+
+        private void CopySettingsFromReference()
+        {
+            if (reference == null) return;
+            def = reference.def;
+            key = reference.key;
+            groupKey = reference.groupKey;
+            angleRestricted = reference.angleRestricted;
+            restrictedTheta = reference.restrictedTheta;
+            defaultAngleRotated = reference.defaultAngleRotated;
+            DrawLayerOffset = reference.DrawLayerOffset;
+            AutoTarget = reference.AutoTarget;
+            renderProperties = reference.renderProperties;
+        }
 
         protected virtual bool TurretTargetValid => targetInfo.IsValid;
-        public virtual bool Tick() => TurretRotationTick();
-        protected virtual bool TurretRotationTick() => false;
+
+        /// <summary>
+        /// Finds a target when it has none and auto-targets, turns toward the target, and once
+        /// aimed, in range, loaded and past the last burst's cooldown, queues a burst.
+        /// </summary>
+        public virtual bool Tick()
+        {
+            if (ticksUntilNextBurst > 0) ticksUntilNextBurst--;
+            LocalTargetInfo found = LocalTargetInfo.Invalid;
+            if (AutoTarget && !targetInfo.IsValid && TargetingHelper.TryGetTarget(this, ref found)) SetTarget(found);
+            if (targetInfo.IsValid) TurretRotationTargeted = (targetInfo.CenterVector3 - TurretLocation).AngleFlat();
+            bool rotating = TurretRotationTick();
+            if (TurretTargetValid && RotationAligned && InRange(targetInfo) && ticksUntilNextBurst <= 0
+                && (def.ammunition == null || shellCount > 0) && !vehicle.CompVehicleTurrets.IsQueued(this))
+                PushTurretToQueue();
+            return rotating || targetInfo.IsValid;
+        }
+
+        /// <summary>Turns by at most the def's rotation speed toward TurretRotationTargeted.</summary>
+        protected virtual bool TurretRotationTick()
+        {
+            if (RotationAligned) return false;
+            float delta = Mathf.DeltaAngle(TurretRotation, TurretRotationTargeted);
+            TurretRotation = Mathf.Abs(delta) <= def.rotationSpeed ? TurretRotationTargeted : TurretRotation + def.rotationSpeed * Mathf.Sign(delta);
+            return true;
+        }
         public virtual void SetTarget(LocalTargetInfo target) { targetInfo = target; }
         public virtual void PostSpawnSetup(bool respawningAfterLoad) { }
         public virtual void ResolveGraphics(PatternData patternData, bool forceRegen = false) { }
         public virtual void Reload(ThingDef ammoDef, bool ignoreTimer) { }
         public virtual bool AutoReload() => false;
-        public virtual void PushTurretToQueue() { }
-        public virtual void FireTurret() { }
+        public virtual void PushTurretToQueue()
+        {
+            vehicle.CompVehicleTurrets.QueueBurst(this);
+            ticksUntilNextBurst = CurrentFireMode.ticksBetweenBursts;
+        }
+
+        /// <summary>One projectile from the turret's location at the target.</summary>
+        public virtual void FireTurret()
+        {
+            if (!vehicle.Spawned || !TurretTargetValid) return;
+            var projectile = (Projectile)GenSpawn.Spawn(ProjectileDef, vehicle.Position, vehicle.Map);
+            projectile.Launch(vehicle, TurretLocation, targetInfo, targetInfo, ProjectileHitFlags.IntendedTarget, false, vehicle);
+            if (def.ammunition != null) ConsumeChamberedShot();
+            PostTurretFire();
+        }
+
         public virtual void PostTurretFire() { }
-        public virtual void DynamicDrawPhaseAt(DrawPhase phase, in TransformData transformData, bool forceDraw = false) { }
+
+        /// <summary>In the Draw phase, draws the turret's own quad and its sub-graphics as its pre-render results give them.</summary>
+        public virtual void DynamicDrawPhaseAt(DrawPhase phase, in TransformData transformData, bool forceDraw = false)
+        {
+            if (phase != DrawPhase.Draw) return;
+            float parentRotation = attachedTo?.TurretRotation ?? transformData.rotation;
+            var results = new List<PreRenderResults> { ParallelPreRenderResults(transformData, TurretRotation, parentRotation, forceDraw) };
+            AddSubGraphicParallelPreRenderResults(transformData, results, TurretRotation, parentRotation);
+            foreach (PreRenderResults result in results)
+                if (result.valid && result.draw) Graphics.DrawMesh(result.mesh, result.position, result.quaternion, result.material, 0);
+        }
         public virtual void RecacheMannedStatus() { }
         protected virtual PreRenderResults ParallelPreRenderResults(in TransformData transformData, float rotation, float parentRotation, bool forceDraw = false) => default;
         protected virtual void AddSubGraphicParallelPreRenderResults(in TransformData transformData, List<PreRenderResults> outList, float rotation, float parentRotation) { }
-        public virtual void ExposeData() { }
-        public virtual void PostPostLoadInit() { }
+        public virtual void ExposeData()
+        {
+            Scribe_Values.Look(ref key, "key");
+            Scribe_Defs.Look(ref def, "def");
+            Scribe_Values.Look(ref transform.rotation, "rotation");
+            Scribe_Values.Look(ref rotationTargeted, "rotationTargeted");
+            Scribe_Values.Look(ref shellCount, "shellCount");
+        }
+
+        public virtual void PostPostLoadInit() => CopySettingsFromReference();
         protected virtual void DrawTargeter() { }
     }
 

@@ -357,6 +357,7 @@ namespace Verse
         public CompProperties props;
         public virtual void Initialize(CompProperties props) => this.props = props;
         public virtual void CompTick() { }
+        public virtual void PostSpawnSetup(bool respawningAfterLoad) { }
         public virtual void PostExposeData() { }
     }
     public class ThingWithComps : Thing
@@ -377,6 +378,11 @@ namespace Verse
             }
         }
         public override void PostMake() { base.PostMake(); InitializeComps(); }
+        public override void SpawnSetup(Map map, bool respawningAfterLoad)
+        {
+            base.SpawnSetup(map, respawningAfterLoad);
+            foreach (ThingComp comp in AllComps.ToList()) comp.PostSpawnSetup(respawningAfterLoad);
+        }
         protected override void Tick()
         {
             foreach (ThingComp comp in AllComps.ToList()) comp.CompTick();
@@ -431,7 +437,7 @@ namespace Verse
         public void JobTrackerTick() => curDriver?.DriverTick();
     }
 
-    public class Pawn : ThingWithComps, IAttackTargetSearcher
+    public class Pawn : ThingWithComps, IAttackTargetSearcher, IAttackTarget
     {
         public Faction factionInt;
         public Pawn_JobTracker jobs;
@@ -456,6 +462,9 @@ namespace Verse
             if (Scribe.mode == LoadSaveMode.LoadingVars) factionInt = ofPlayer ? Faction.OfPlayer : null;
         }
         Thing IAttackTargetSearcher.Thing => this;
+        Thing IAttackTarget.Thing => this;
+        public float TargetPriorityFactor => 1f;
+        public bool ThreatDisabled(IAttackTargetSearcher disabledFor) => Dead || Downed;
         public virtual Verb CurrentEffectiveVerb => null;
         public Faction Faction => factionInt;
         public bool IsColonist => factionInt == Faction.OfPlayer && RaceProps.Humanlike;
@@ -707,6 +716,9 @@ namespace Verse
         }
     }
 
+    /// <summary>The projectile class that the mod's projectile defs name.</summary>
+    public class Bullet : Projectile { }
+
     public struct ShootLine
     {
         private IntVec3 source;
@@ -906,9 +918,20 @@ namespace Verse.AI
 
     public static class AttackTargetFinder
     {
+        /// <summary>The nearest spawned thing on the searcher's map, hostile to it, within range, that the validator accepts.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static IAttackTarget BestAttackTarget(IAttackTargetSearcher searcher, TargetScanFlags flags, Predicate<Thing> validator = null, float minDist = 0f, float maxDist = 9999f)
-            => null;
+        {
+            Thing thing = searcher.Thing;
+            if (thing?.Map == null || thing is not Pawn pawn) return null;
+            return thing.Map.listerThings.AllThings.OfType<IAttackTarget>()
+                .Where(target => pawn.HostileTo(target.Thing) && (validator == null || validator(target.Thing)))
+                .Select(target => (target, distance: (target.Thing.Position - thing.Position).LengthHorizontal))
+                .Where(pair => pair.distance >= minDist && pair.distance <= maxDist)
+                .OrderBy(pair => pair.distance)
+                .Select(pair => pair.target)
+                .FirstOrDefault();
+        }
         public static bool IsAutoTargetable(IAttackTarget target) => target != null && !target.Thing.Destroyed;
     }
 
