@@ -1130,10 +1130,9 @@ namespace VTOLVehicle
                     }
                     break;
                 case VtolFirePointSelection.LoopPerBurst:
-                    // Both indices move together, so the next preferred index is the following
-                    // point.
-                    currentFirePointIndex = (currentFirePointIndex + 1) % firePoints.Count;
-                    burstFirePointIndex = currentFirePointIndex;
+                    // Every shot of a burst uses the point captured when it was queued; the next
+                    // burst captures the following point.
+                    currentFirePointIndex = (burstFirePointIndex + 1) % firePoints.Count;
                     shotsFiredFromCurrentFirePoint = 0;
                     break;
             }
