@@ -43,20 +43,63 @@ namespace VTOLVehicle.Tests
             Assert.False(VtolCombatUtility.CanAirborneVehicleShootTarget(vtol, target));
         }
 
+        private class Fighter : Pawn
+        {
+            public Verb weapon;
+            public override Verb CurrentEffectiveVerb => weapon;
+        }
+
+        private static Fighter Enemy(Map map, IntVec3 cell, bool melee)
+        {
+            var fighter = new Fighter { def = DefDatabase<ThingDef>.GetNamed("Human"), factionInt = Enemies };
+            fighter.weapon = new Verb { caster = fighter, verbProps = new VerbProperties { IsMeleeAttack = melee } };
+            return (Fighter)GenSpawn.Spawn(fighter, cell, map);
+        }
+
+        private static readonly Faction Enemies = new Faction();
+
         [Fact]
-        public void TurretArcTurnsWithTheBodyAndGivesTheFacingThatAimsItsCentre()
+        public void ExampleTurretTurnsTheBodyToItsTargetAndFiresEachBurstFromOneFirePoint()
         {
             VtolVehiclePawn vtol = TestHost.Airborne();
-            var turret = new VtolVehicleTurret(vtol) { angleRestricted = new Vector2(300f, 60f), rotateVehicleToTargetWhileTargeting = true };
-            Vector3 at = turret.VtolTurretLocation;
-            Assert.True(turret.VtolAngleBetween(at + new Vector3(1f, 0f, 10f)));
-            Assert.False(turret.VtolAngleBetween(at + new Vector3(10f, 0f, 0f)));
+            var turret = (VtolVehicleTurret)vtol.CompVehicleTurrets.Turrets.Single();
+            List<VtolTurretFirePoint> firePoints = Traverse.Create(turret).Field("firePoints").GetValue<List<VtolTurretFirePoint>>();
+            Assert.Equal(2, firePoints.Count);
+            Fighter enemy = Enemy(vtol.Map, FlightDemo.StartCell + new IntVec3(-3, 0, -8), melee: false);
+            turret.SetTarget(enemy);
 
-            vtol.FacingAngle = 90f;
-            at = turret.VtolTurretLocation;
-            Assert.True(turret.VtolAngleBetween(at + new Vector3(10f, 0f, 0f)));
-            Assert.True(turret.TryGetVehicleFacingForTarget(at + new Vector3(0f, 0f, -10f), out float facing));
-            Assert.Equal(180f, facing, 1f);
+            List<Projectile> Shots() => vtol.Map.listerThings.AllThings.OfType<Projectile>().ToList();
+            int NextShotFrom()
+            {
+                int count = Shots().Count;
+                FlightDemo.TickUntil(() => Shots().Count > count, 1000);
+                Vector3 origin = Shots()[count].origin;
+                Assert.Same(enemy, Shots()[count].intendedTarget.Thing);
+                float Miss(VtolTurretFirePoint point) => (point.WorldPosition(turret) - origin).MagnitudeHorizontal();
+                Assert.InRange(firePoints.Min(Miss), 0f, 0.1f);
+                return firePoints.FindIndex(point => Miss(point) == firePoints.Min(Miss));
+            }
+
+            // The enemy is behind the nose, out of both fire points' arcs, until the body turns
+            // (the short way, bringing the left point to bear first).
+            Assert.Equal(0, NextShotFrom());
+            float bearing = (enemy.DrawPos - vtol.DrawPos).AngleFlat();
+            Assert.InRange(Mathf.Abs(Mathf.DeltaAngle(vtol.FacingAngle, bearing)), 0f, 60f);
+            Assert.Equal(new[] { 0, 0, 1, 1, 1 }, new[] { NextShotFrom(), NextShotFrom(), NextShotFrom(), NextShotFrom(), NextShotFrom() });
+        }
+
+        [Fact]
+        public void MeleeSearchersPassOverAnAirborneCraftAndRangedOnesPickIt()
+        {
+            VtolVehiclePawn vtol = TestHost.NewCraft();
+            Fighter melee = Enemy(vtol.Map, new IntVec3(20, 0, 20), melee: true);
+            Fighter ranged = Enemy(vtol.Map, new IntVec3(25, 0, 25), melee: false);
+            Assert.Same(vtol, AttackTargetFinder.BestAttackTarget(melee, TargetScanFlags.NeedThreat)?.Thing);
+
+            FlightDemo.PressGizmo(vtol, "VTOL_TakeOffLabel");
+            FlightDemo.TickUntil(() => vtol.IsFlying, 1000);
+            Assert.Null(AttackTargetFinder.BestAttackTarget(melee, TargetScanFlags.NeedThreat));
+            Assert.Same(vtol, AttackTargetFinder.BestAttackTarget(ranged, TargetScanFlags.NeedThreat)?.Thing);
         }
 
         [Fact]
