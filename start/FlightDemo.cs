@@ -79,13 +79,19 @@ namespace VTOLVehicle.Start
         /// <summary>A right click on the cell with the craft selected, released without a drag.</summary>
         public static void RightClick(VtolVehiclePawn vtol, IntVec3 cell)
         {
+            PressRightButton(vtol, cell);
+            Input.mouseButtonsHeld[1] = false;
+            SmashTools.TargeterManager.ProcessInputEvents();
+        }
+
+        /// <summary>Selects the craft alone and presses the right button on the cell.</summary>
+        public static void PressRightButton(VtolVehiclePawn vtol, IntVec3 cell)
+        {
             Find.Selector.ClearSelection();
             Find.Selector.Select(vtol);
             UI.mouseMapPosition = cell.ToVector3Shifted();
             Event.current = new Event { type = EventType.MouseDown, button = 1 };
             Find.Selector.SelectorOnGUI();
-            Input.mouseButtonsHeld[1] = false;
-            SmashTools.TargeterManager.ProcessInputEvents();
         }
 
         public static void TickUntil(Func<bool> done, int maxTicks)

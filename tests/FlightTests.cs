@@ -68,11 +68,7 @@ namespace VTOLVehicle.Tests
         {
             VtolVehiclePawn vtol = TestHost.Airborne();
             IntVec3 target = new IntVec3(30, 0, 25);
-            Find.Selector.ClearSelection();
-            Find.Selector.Select(vtol);
-            UI.mouseMapPosition = target.ToVector3Shifted();
-            Event.current = new Event { type = EventType.MouseDown, button = 1 };
-            Find.Selector.SelectorOnGUI();
+            FlightDemo.PressRightButton(vtol, target);
 
             // Held and dragged five cells east of the target, then released.
             Input.mouseButtonsHeld[1] = true;
