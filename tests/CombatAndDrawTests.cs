@@ -76,8 +76,9 @@ namespace VTOLVehicle.Tests
                 Vector3 origin = Shots()[count].origin;
                 Assert.Same(enemy, Shots()[count].intendedTarget.Thing);
                 float Miss(VtolTurretFirePoint point) => (point.WorldPosition(turret) - origin).MagnitudeHorizontal();
-                Assert.InRange(firePoints.Min(Miss), 0f, 0.1f);
-                return firePoints.FindIndex(point => Miss(point) == firePoints.Min(Miss));
+                float nearest = firePoints.Min(Miss);
+                Assert.InRange(nearest, 0f, 0.1f);
+                return firePoints.FindIndex(point => Miss(point) == nearest);
             }
 
             // The enemy is behind the nose, out of both fire points' arcs, until the body turns

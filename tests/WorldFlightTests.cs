@@ -17,6 +17,22 @@ namespace VTOLVehicle.Tests
         private static AerialVehicleInFlight FlightOf(VtolVehiclePawn vtol)
             => Find.World.GetComponent<VehicleWorldObjectsHolder>().AerialVehicles.SingleOrDefault(a => a.Vehicle == vtol);
 
+        /// <summary>The example craft, spawned on the map and then taken off it into world flight.</summary>
+        private static VtolVehiclePawn CraftInWorldFlight(Map map)
+        {
+            VtolVehiclePawn vtol = FlightDemo.SpawnExampleCraft(map);
+            vtol.DeSpawn();
+            AerialVehicleInFlight.Create(vtol, new PlanetTile(5));
+            return vtol;
+        }
+
+        private static void AssertLandsOn(VtolVehiclePawn vtol, IntVec3 cell, float facing)
+        {
+            FlightDemo.TickUntil(() => vtol.IsGrounded, 5000);
+            Assert.Equal(cell, vtol.Position);
+            Assert.Equal(facing, vtol.FacingAngle, 1f);
+        }
+
         /// <summary>Presses the left button on the cell, drags it to dragTo if given, and releases it.</summary>
         private static void PickLandingCell(IntVec3 cell, IntVec3? dragTo = null)
         {
@@ -63,18 +79,14 @@ namespace VTOLVehicle.Tests
             FlightDemo.TickUntil(() => !vtol.Spawned, 5000);
             AerialVehicleInFlight flight = FlightOf(vtol);
             ((ArrivalAction_LoadMap)flight.arrivalAction).Arrived(flight.flightPath.Last().target);
-            FlightDemo.TickUntil(() => vtol.IsGrounded, 5000);
-            Assert.Equal(landingCell, vtol.Position);
-            Assert.Equal(67.5f, vtol.FacingAngle, 1f);
+            AssertLandsOn(vtol, landingCell, 67.5f);
         }
 
         [Fact]
         public void TargetedDropOpensTheLandingPickAndLandsOnThePickedCellAtTheDraggedAngle()
         {
             Map map = TestHost.NewMap();
-            VtolVehiclePawn vtol = FlightDemo.SpawnExampleCraft(map);
-            vtol.DeSpawn();
-            AerialVehicleInFlight.Create(vtol, new PlanetTile(5));
+            VtolVehiclePawn vtol = CraftInWorldFlight(map);
             IntVec3 landingCell = new IntVec3(25, 0, 25);
 
             new AerialVehicleArrivalModeWorker_TargetedDrop().VehicleArrived(vtol, map);
@@ -83,9 +95,7 @@ namespace VTOLVehicle.Tests
 
             Assert.True(vtol.Spawned && vtol.IsFlying);
             Assert.Null(FlightOf(vtol));
-            FlightDemo.TickUntil(() => vtol.IsGrounded, 5000);
-            Assert.Equal(landingCell, vtol.Position);
-            Assert.Equal(67.5f, vtol.FacingAngle, 1f);
+            AssertLandsOn(vtol, landingCell, 67.5f);
         }
 
         [Fact]
@@ -109,9 +119,7 @@ namespace VTOLVehicle.Tests
         public void ArrivalFromTheWorldEntersAtTheEdgeAndLandsWithTheChosenAngle()
         {
             Map map = TestHost.NewMap();
-            VtolVehiclePawn vtol = FlightDemo.SpawnExampleCraft(map);
-            vtol.DeSpawn();
-            AerialVehicleInFlight.Create(vtol, new PlanetTile(5));
+            VtolVehiclePawn vtol = CraftInWorldFlight(map);
             IntVec3 landingCell = new IntVec3(25, 0, 25);
             var action = new VtolArrivalAction_LandToCell(vtol, new MapParent { Map = map, Tile = map.Tile }, landingCell, Rot4.North, 135f);
 
@@ -120,9 +128,7 @@ namespace VTOLVehicle.Tests
             Assert.True(vtol.Spawned && vtol.IsFlying);
             Assert.True(vtol.Position.x >= 45, $"entered at {vtol.Position}, not from the east edge");
             Assert.Null(FlightOf(vtol));
-            FlightDemo.TickUntil(() => vtol.IsGrounded, 5000);
-            Assert.Equal(landingCell, vtol.Position);
-            Assert.Equal(135f, vtol.FacingAngle, 1f);
+            AssertLandsOn(vtol, landingCell, 135f);
         }
 
         [Fact]
