@@ -685,7 +685,7 @@ namespace Vehicles
         {
             this.vehicle = vehicle;
             this.action = action;
-            map = vehicle.Map ?? Find.CurrentMap;
+            map = Find.CurrentMap;
             targetValidator = null;
             landingRotation = Rot4.North;
         }

@@ -39,11 +39,13 @@ namespace VTOLVehicle.Tests
             UI.mouseMapPosition = cell.ToVector3Shifted();
             Input.mouseButtonsHeld[0] = true;
             Event.current = new Event { type = EventType.MouseDown, button = 0 };
+            SmashTools.TargeterManager.TargeterUpdate();
             SmashTools.TargeterManager.ProcessInputEvents();
             if (dragTo.HasValue)
             {
                 UI.mouseMapPosition = dragTo.Value.ToVector3Shifted();
                 Event.current = new Event();
+                SmashTools.TargeterManager.TargeterUpdate();
                 SmashTools.TargeterManager.ProcessInputEvents();
             }
             Input.mouseButtonsHeld[0] = false;
@@ -66,7 +68,8 @@ namespace VTOLVehicle.Tests
         public void LandingPickForALaunchFliesOutAndLandsOnThePickedCellAtTheDraggedAngle()
         {
             VtolVehiclePawn vtol = TestHost.NewCraft();
-            Map map = vtol.Map;
+            Map map = MapGenerator.GenerateMap(new IntVec3(50, 1, 50), new PlanetTile(5));
+            Current.Game.CurrentMap = map;
             var mapParent = new MapParent { Map = map, Tile = map.Tile };
             var targets = new TargetData<GlobalTargetInfo>(new List<GlobalTargetInfo> { new GlobalTargetInfo(mapParent) });
             LandingTargeter.Instance.BeginTargeting(vtol, (cell, rot) => Traverse.Create(vtol.CompVehicleLauncher.launchProtocol)
@@ -80,6 +83,7 @@ namespace VTOLVehicle.Tests
             AerialVehicleInFlight flight = FlightOf(vtol);
             ((ArrivalAction_LoadMap)flight.arrivalAction).Arrived(flight.flightPath.Last().target);
             AssertLandsOn(vtol, landingCell, 67.5f);
+            Assert.Same(map, vtol.Map);
         }
 
         [Fact]
