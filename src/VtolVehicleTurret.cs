@@ -294,10 +294,11 @@ namespace VTOLVehicle
             }
             else
             {
-                // If no shoot line exists the shot is abandoned, and firingFirePoint is cleared so
-                // a later PostTurretFire does not reuse it.
+                // If no shoot line exists the shot is abandoned: the projectile is destroyed, and
+                // firingFirePoint is cleared so a later PostTurretFire does not reuse it.
                 if (!TryFindShootLineFromTo(TurretLocation.ToIntVec3(), targetInfo, out shootLine))
                 {
+                    projectile.Destroy();
                     firingFirePoint = null;
                     return;
                 }

@@ -102,7 +102,19 @@ namespace Verse
 
     public static class GenSight
     {
-        public static bool LineOfSight(IntVec3 start, IntVec3 end, Map map) => start.InBounds(map) && end.InBounds(map);
+        /// <summary>Both ends on the map, and no thing that fills its cell (a wall) on a cell between them.</summary>
+        public static bool LineOfSight(IntVec3 start, IntVec3 end, Map map)
+        {
+            if (!start.InBounds(map) || !end.InBounds(map)) return false;
+            IntVec3 delta = end - start;
+            int steps = Math.Max(Math.Abs(delta.x), Math.Abs(delta.z));
+            for (int i = 1; i < steps; i++)
+            {
+                IntVec3 cell = new IntVec3(start.x + Mathf.RoundToInt(delta.x * i / (float)steps), 0, start.z + Mathf.RoundToInt(delta.z * i / (float)steps));
+                if (map.thingGrid.ThingsListAt(cell).Any(t => t.def.Fillage == FillCategory.Full)) return false;
+            }
+            return true;
+        }
     }
 
     public static class GenSpawn

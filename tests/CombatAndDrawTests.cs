@@ -87,6 +87,16 @@ namespace VTOLVehicle.Tests
             float bearing = (enemy.DrawPos - vtol.DrawPos).AngleFlat();
             Assert.InRange(Mathf.Abs(Mathf.DeltaAngle(vtol.FacingAngle, bearing)), 0f, 60f);
             Assert.Equal(new[] { 0, 0, 1, 1, 1 }, new[] { NextShotFrom(), NextShotFrom(), NextShotFrom(), NextShotFrom(), NextShotFrom() });
+
+            // Walled off from its target, the turret fires nothing and leaves no shot behind.
+            IntVec3 between = ((turret.TurretLocation + enemy.DrawPos) / 2f).ToIntVec3();
+            var wall = new ThingDef { defName = "Wall", Fillage = FillCategory.Full };
+            foreach (IntVec3 offset in GenRadial.RadialPattern.Take(9))
+                GenSpawn.Spawn(wall, between + offset, vtol.Map);
+            int shotsBefore = Shots().Count;
+            for (int i = 0; i < 200; i++)
+                Find.TickManager.DoSingleTick();
+            Assert.Equal(shotsBefore, Shots().Count);
         }
 
         [Fact]
