@@ -689,18 +689,25 @@ namespace VTOLVehicle
 
             CameraJumper.TryHideWorld();
             // A grounded vehicle runs the normal takeoff, which ends in DepartingMap because the
-            // path is now set. A landing in progress is reversed into a fresh takeoff with its
-            // timer reset to zero. Any other state switches straight to DepartingMap.
+            // path is now set; a takeoff it refuses drops the departure again. A landing in
+            // progress is reversed into a fresh takeoff with its timer reset to zero, and a
+            // takeoff already under way carries on. Any other state switches straight to
+            // DepartingMap.
             if (vehicle.IsGrounded)
             {
                 BeginTakeoff();
+                if (vehicle.IsGrounded)
+                {
+                    CancelMapDeparture();
+                    return;
+                }
             }
             else if (vehicle.FlightState == VtolFlightState.Landing)
             {
                 stateTicks = 0;
                 vehicle.FlightState = VtolFlightState.TakingOff;
             }
-            else
+            else if (vehicle.FlightState != VtolFlightState.TakingOff)
             {
                 vehicle.FlightState = VtolFlightState.DepartingMap;
             }

@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
+using RimWorld.Planet;
 using UnityEngine;
+using SmashTools.Targeting;
 using Vehicles;
 using Verse;
 using VTOLVehicle.Start;
@@ -45,6 +48,11 @@ namespace VTOLVehicle.Tests
 
             vtol.BeginTakeoff();
             Assert.True(vtol.IsGrounded);
+            // A launch is refused the same way and leaves nothing of the departure behind.
+            vtol.CompVehicleLauncher.Launch(new TargetData<GlobalTargetInfo>(new List<GlobalTargetInfo> { new GlobalTargetInfo(new PlanetTile(5)) }), null);
+            FlightDemo.TickUntil(() => vtol.CurJob == null, 10);
+            Assert.True(vtol.IsGrounded);
+            Assert.False(vtol.CompVehicleLauncher.inFlight);
         }
 
         [Fact]

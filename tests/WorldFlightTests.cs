@@ -117,6 +117,15 @@ namespace VTOLVehicle.Tests
             AerialVehicleInFlight flight = FlightOf(vtol);
             Assert.Equal(new PlanetTile(5), flight.flightPath.Last().Tile);
             Assert.True(vtol.CompVehicleLauncher.inFlight);
+
+            // Ordered out mid-climb, the craft leaves the ground grid before it heads for the edge.
+            VtolVehiclePawn climbing = TestHost.NewCraft();
+            FlightDemo.PressGizmo(climbing, "VTOL_TakeOffLabel");
+            Find.TickManager.DoSingleTick();
+            climbing.CompVehicleLauncher.Launch(targets, null);
+            FlightDemo.TickUntil(() => climbing.FlightState == VtolFlightState.DepartingMap, 1000);
+            Assert.False(climbing.GroundGridAttached);
+            FlightDemo.TickUntil(() => !climbing.Spawned, 5000);
         }
 
         [Fact]
