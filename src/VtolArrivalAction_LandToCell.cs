@@ -36,8 +36,8 @@ namespace VTOLVehicle
         public void SetEntryDirection(Vector2 entryDirection)
         {
             // A vector whose squared length is at most 0.001 counts as no direction and becomes
-            // Vector2.up, so a direction set here is always unit length.
-            EntryDirection = entryDirection.sqrMagnitude > 0.001f ? entryDirection.normalized : Vector2.up;
+            // zero, so a direction set here is unit length or none.
+            EntryDirection = entryDirection.sqrMagnitude > 0.001f ? entryDirection.normalized : Vector2.zero;
         }
 
         public Vector2 EffectiveEntryDirection(AerialVehicleInFlight aerialVehicle, Map map)
