@@ -24,8 +24,7 @@ namespace VTOLVehicle
     {
         public static bool Prefix(CompVehicleLauncher __instance, TargetData<GlobalTargetInfo> targetData, IArrivalAction arrivalAction)
         {
-            VehiclePawn veh = __instance.Vehicle;
-            if (veh is not VtolVehiclePawn vtol)
+            if (__instance.Vehicle is not VtolVehiclePawn vtol)
             {
                 return true;
             }

@@ -41,17 +41,14 @@ namespace VTOLVehicle
             // The angle set by dragging during targeting wins; otherwise the fixed angle of the
             // chosen rotation is used.
             float landingAngle = VtolLandingOrientationController.Active ? VtolLandingOrientationController.LandingAngle : rot.AsAngle;
-            IArrivalAction arrivalAction = new VtolArrivalAction_LandToCell(vtol, mapParent, landingCell.Cell, rot, landingAngle);
-            if (arrivalAction is VtolArrivalAction_LandToCell vtolArrivalAction)
+            VtolArrivalAction_LandToCell arrivalAction = new VtolArrivalAction_LandToCell(vtol, mapParent, landingCell.Cell, rot, landingAngle);
+            AerialVehicleInFlight localFlight = vtol.GetAerialVehicle();
+            // The entry direction is only set when the craft already has an aerial world object
+            // and a direction between its tile and the map's tile can be worked out; otherwise the
+            // action keeps its default.
+            if (localFlight != null && VtolWorldFlightUtility.TryWorldDirection(localFlight.Tile, mapParent.Tile, out Vector2 approachDirection))
             {
-                AerialVehicleInFlight localFlight = vtol.GetAerialVehicle();
-                // The entry direction is only set when the craft already has an aerial world
-                // object and a direction between its tile and the map's tile can be worked out;
-                // otherwise the action keeps its default.
-                if (localFlight != null && VtolWorldFlightUtility.TryWorldDirection(localFlight.Tile, mapParent.Tile, out Vector2 approachDirection))
-                {
-                    vtolArrivalAction.SetEntryDirection(approachDirection);
-                }
+                arrivalAction.SetEntryDirection(approachDirection);
             }
 
             // A craft spawned on a map takes off through the launcher, which carries the arrival
@@ -73,11 +70,10 @@ namespace VTOLVehicle
                 worldDestination.Add(new FlightNode(target));
             }
             // Here the direction is taken toward the last node and also stored on the vehicle.
-            if (arrivalAction is VtolArrivalAction_LandToCell worldArrivalAction
-                && worldDestination.Count > 0
+            if (worldDestination.Count > 0
                 && VtolWorldFlightUtility.TryWorldDirection(worldFlight.Tile, worldDestination[worldDestination.Count - 1].Tile, out Vector2 worldApproachDirection))
             {
-                worldArrivalAction.SetEntryDirection(worldApproachDirection);
+                arrivalAction.SetEntryDirection(worldApproachDirection);
                 VtolWorldFlightUtility.RememberArrivalDirection(vtol, worldApproachDirection);
             }
             worldFlight.OrderFlyToTiles(worldDestination, arrivalAction);
@@ -157,10 +153,9 @@ namespace VTOLVehicle
                 return true;
             }
 
-            TaggedString reason;
             // A passing check falls through to the framework's normal target checks; a failing one
             // returns a failed validation with the reason as its tooltip.
-            if (VtolWorldFlightUtility.CanUseSpaceTransition(vtol, target, out reason))
+            if (VtolWorldFlightUtility.CanUseSpaceTransition(vtol, target, out TaggedString reason))
             {
                 return true;
             }

@@ -179,12 +179,11 @@ namespace VTOLVehicle
         /// </summary>
         public static bool AllowBoardOrLoad(VehiclePawn vehicle, Thing thing)
         {
-            if (vehicle is not VtolVehiclePawn)
+            if (vehicle is not VtolVehiclePawn vtol)
             {
                 return true;
             }
 
-            VtolVehiclePawn vtol = (VtolVehiclePawn)vehicle;
             if (!vtol.Spawned)
             {
                 return true;

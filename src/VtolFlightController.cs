@@ -975,9 +975,8 @@ namespace VTOLVehicle
             if (!directionalHover && Props.turnSlowdownAngle > 0f && currentSpeed > 0.001f)
             {
                 float actualFlightAngle = vehicle.FlightVelocity.AngleFlat();
-                float wantedFlightAngle = targetAngle;
                 float turn = Mathf.Clamp01(
-                    Mathf.Abs(Mathf.DeltaAngle(actualFlightAngle, wantedFlightAngle)) / Props.turnSlowdownAngle);
+                    Mathf.Abs(Mathf.DeltaAngle(actualFlightAngle, targetAngle)) / Props.turnSlowdownAngle);
                 float turnSlowdown = Mathf.Lerp(1f, Props.minTurnSpeedFactor, turn);
                 desiredSpeedForFlightAngle *= Mathf.Lerp(Mathf.Clamp01(turnSlowdown), 1f, fixedWingBlend);
             }
@@ -1562,8 +1561,7 @@ namespace VTOLVehicle
         /// </summary>
         private Thing BestCombatDirectionalHoverTarget()
         {
-            Thing selected = BestVehicleTurretAutoTarget();
-            return selected ?? BestAttackTargetCacheTarget();
+            return BestVehicleTurretAutoTarget() ?? BestAttackTargetCacheTarget();
         }
 
         /// <summary>

@@ -159,8 +159,7 @@ namespace VTOLVehicle
                 return true;
             }
 
-            VehiclePawn vehiclePawn = Traverse.Create(targeter).Field("vehicle").GetValue<VehiclePawn>();
-            if (vehiclePawn is not VtolVehiclePawn vtol)
+            if (Traverse.Create(targeter).Field("vehicle").GetValue<VehiclePawn>() is not VtolVehiclePawn vtol)
             {
                 return false;
             }

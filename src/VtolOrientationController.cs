@@ -171,7 +171,7 @@ namespace VTOLVehicle
             }
 
             // Without a drag, NaN is passed as the "no facing chosen" value.
-            Verse.AI.Job job = JobDriver_VtolFlyToCell.MakeJob(destination, isDragging ? rotationAngle : float.NaN);
+            Job job = JobDriver_VtolFlyToCell.MakeJob(destination, isDragging ? rotationAngle : float.NaN);
             if (Vtol.jobs.TryTakeOrderedJob(job, JobTag.Misc))
             {
                 SoundDefOf.ColonistOrdered.PlayOneShotOnCamera();
@@ -187,11 +187,6 @@ namespace VTOLVehicle
             {
                 return;
             }
-
-            float altitude = AltitudeLayer.MetaOverlays.AltitudeFor();
-            Vector3 startPos = vehiclePawn.DrawPos;
-            startPos.y = altitude;
-            Vector3 destPos = destination.ToVector3ShiftedWithAltitude(altitude);
 
             GenDraw.DrawTargetHighlight(destination);
             if (isDragging)

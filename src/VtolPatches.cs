@@ -318,18 +318,9 @@ namespace VTOLVehicle
             // A recoil object is created if missing so its fields can be scribed; after a load,
             // each mount therefore has one and gets a tracker.
             recoil ??= new RecoilProperties();
-            if (Scribe.mode == LoadSaveMode.Saving)
-            {
-                Scribe_Values.Look(ref recoil.distanceTotal, "recoilDistanceTotal");
-                Scribe_Values.Look(ref recoil.distancePerTick, "recoilDistancePerTick");
-                Scribe_Values.Look(ref recoil.speedMultiplierPostRecoil, "recoilSpeedMultiplierPostRecoil");
-            }
-            else
-            {
-                Scribe_Values.Look(ref recoil.distanceTotal, "recoilDistanceTotal");
-                Scribe_Values.Look(ref recoil.distancePerTick, "recoilDistancePerTick");
-                Scribe_Values.Look(ref recoil.speedMultiplierPostRecoil, "recoilSpeedMultiplierPostRecoil");
-            }
+            Scribe_Values.Look(ref recoil.distanceTotal, "recoilDistanceTotal");
+            Scribe_Values.Look(ref recoil.distancePerTick, "recoilDistancePerTick");
+            Scribe_Values.Look(ref recoil.speedMultiplierPostRecoil, "recoilSpeedMultiplierPostRecoil");
 
             // defaultAngleRotated is scribed above, so it is already loaded when used as the
             // default for missing rotations.

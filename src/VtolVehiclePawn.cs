@@ -402,8 +402,7 @@ namespace VTOLVehicle
             VtolDrawUtility.DrawingFogOverlay = true;
             try
             {
-                Vector3 drawLoc = DrawPos;
-                FlightRenderer.DrawAircraftBody(drawLoc);
+                FlightRenderer.DrawAircraftBody(DrawPos);
                 Comps_PostDraw();
                 FlightRenderer.DrawAfterVehicle();
             }
