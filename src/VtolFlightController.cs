@@ -537,7 +537,7 @@ namespace VTOLVehicle
         public void Tick()
         {
             TickFlightState();
-            TickAutoLandDebugAndFallback();
+            TickAutoLand();
             TickDrawTransform();
             TickEngineSound();
 
@@ -563,7 +563,7 @@ namespace VTOLVehicle
         /// its move target and faces within AutoLandFacingTolerance of the job's angle. The landing
         /// cell is the job's target A.
         /// </summary>
-        private void TickAutoLandDebugAndFallback()
+        private void TickAutoLand()
         {
             if (vehicle.CurJobDef != VtolJobDefOf.VTOLVehicle_AutoLand)
             {
@@ -754,7 +754,7 @@ namespace VTOLVehicle
             stateTicks = 0;
             // The landing facing becomes the requested arrival facing and is also encoded into the
             // auto-land job. In this way the vehicle settles into that heading before touchdown.
-            float landingTurretFacing = NormalizeAngle(landingFacingAngle);
+            float landingFacing = NormalizeAngle(landingFacingAngle);
             pendingFlightPath = null;
             pendingArrivalAction = null;
             pendingDepartureDirection = Vector2.up;
@@ -763,11 +763,11 @@ namespace VTOLVehicle
             EnsureIgnitionOnEventsForMapEntry();
 
             // The vehicle is airborne at this point, so SetMoveTarget does not trigger a takeoff.
-            SetMoveTarget(targetCell, landingTurretFacing);
+            SetMoveTarget(targetCell, landingFacing);
 
             // If the job system refuses it as an ordered job, the auto-land job is started by
             // force.
-            Job autoLand = JobDriver_VtolAutoLand.MakeJob(new AircraftLandingSpot(targetCell, landingTurretFacing));
+            Job autoLand = JobDriver_VtolAutoLand.MakeJob(new AircraftLandingSpot(targetCell, landingFacing));
             if (!vehicle.jobs.TryTakeOrderedJob(autoLand, JobTag.NoTag))
             {
                 vehicle.jobs.StartJob(autoLand, JobCondition.InterruptForced, tag: JobTag.NoTag);

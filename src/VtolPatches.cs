@@ -39,16 +39,16 @@ namespace VTOLVehicle
             }
 
             Vector3[] positions = new Vector3[4];
-            float spread = VtolHitboxUtility.AirborneDrawAngle(vtol);
-            // The four corner positions use the airborne hitbox size and spread angle instead of
-            // the footprint.
+            float drawAngle = VtolHitboxUtility.AirborneDrawAngle(vtol);
+            // The four corner positions use the airborne hitbox size and draw angle instead of the
+            // footprint.
             positions.CalculateSelectionBracketPositionsWorldForMultiCellPawns(vtol, vtol.DrawPos,
                 VtolHitboxUtility.AirborneDrawSize(vtol),
-                SelectionDrawer.SelectTimes, Vector2.one, spread);
+                SelectionDrawer.SelectTimes, Vector2.one, drawAngle);
 
             // The angle is rounded up to a whole degree, and each corner turns 90 less than the
             // previous one: 30 gives 30, -60, -150 and -240.
-            int angle = Mathf.CeilToInt(VtolHitboxUtility.AirborneDrawAngle(vtol));
+            int angle = Mathf.CeilToInt(drawAngle);
             for (int i = 0; i < 4; i++)
             {
                 var mat = overrideMat ? overrideMat : MaterialPresets.SelectionBracketMat;
